@@ -137,7 +137,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             for (var i = 0; i < 8; i++)
             {
                 var d = Debris.Spawn(IceArt.Sparkle, origin, Random.Range(0.25f, 0.45f), Magenta, layer,
-                    order: 32);
+                    sortingOrder: 32);
                 d.Velocity = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-60f, 60f)) * dir)
                              * Random.Range(6f, 12f);
                 d.Drag = 3f;
@@ -195,7 +195,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         {
             var dir = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-90f, 90f)) * normal);
             var col = i % 2 == 0 ? Magenta : new Color(1f, 0.85f, 1f);
-            var d = Debris.Spawn(IceArt.Sparkle, at, Random.Range(0.25f, 0.5f), col, layer, order: 34);
+            var d = Debris.Spawn(IceArt.Sparkle, at, Random.Range(0.25f, 0.5f), col, layer, sortingOrder: 34);
             d.Velocity = (Vector2)dir * Random.Range(6f, 15f);
             d.Gravity = 12f;
             d.Spin = Random.Range(-600f, 600f);
@@ -207,7 +207,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         {
             var d = Debris.Spawn(IceArt.Glow, (Vector2)at + Random.insideUnitCircle * 0.5f,
                 G(Random.Range(1.2f, 2f)),
-                new Color(0.06f, 0f, 0.1f, 0.6f), layer, order: 29);
+                new Color(0.06f, 0f, 0.1f, 0.6f), layer, sortingOrder: 29);
             d.Velocity = normal * Random.Range(1f, 3f) + Random.insideUnitCircle;
             d.Growth = 0.8f;
             d.MaxLife = Random.Range(0.6f, 1f);
@@ -305,7 +305,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         {
             var dir = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-70f, 70f)) * n);
             var d = Debris.Spawn(IceArt.Sparkle, origin, Random.Range(0.3f, 0.5f), Magenta, layer,
-                order: 33);
+                sortingOrder: 33);
             d.Velocity = dir * Random.Range(5f, 11f);
             d.Gravity = 10f;
             d.Spin = Random.Range(-500f, 500f);
@@ -331,7 +331,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         {
             var dir = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-100f, 100f)) * normal);
             var d = Debris.Spawn(PossessionArt.Thorn, at, Random.Range(0.25f, 0.45f),
-                Color.white, layer, order: 33);
+                Color.white, layer, sortingOrder: 33);
             d.transform.rotation = Quaternion.Euler(0f, 0f, Ang(dir) - 90f);
             d.Velocity = dir * Random.Range(6f, 13f);
             d.Gravity = 18f;
@@ -351,7 +351,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
     private static void Flash(Vector2 at, float size, Color c)
     {
-        var d = Debris.Spawn(IceArt.Glow, at, G(size), new Color(c.r, c.g, c.b, 0.9f), Fx, order: 35);
+        var d = Debris.Spawn(IceArt.Glow, at, G(size), new Color(c.r, c.g, c.b, 0.9f), Fx, sortingOrder: 35);
         d.Growth = 1.5f;
         d.MaxLife = 0.25f;
     }
@@ -457,7 +457,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
                 var d = Debris.Spawn(IceArt.Glow,
                     (Vector2)p - dir * Random.Range(0.2f, 0.6f) + Random.insideUnitCircle * 0.15f,
                     G(Random.Range(0.6f, 1.1f)),
-                    new Color(pal.r, pal.g, pal.b, i == 0 ? 0.8f : 0.55f), fx, order: 38);
+                    new Color(pal.r, pal.g, pal.b, i == 0 ? 0.8f : 0.55f), fx, sortingOrder: 38);
                 d.Velocity = -dir * Random.Range(1f, 3f) + Vector2.up * Random.Range(0.5f, 1.5f);
                 d.Growth = i == 0 ? -2.2f : 0.6f;
                 d.MaxLife = i == 0 ? 0.25f : 0.5f;
@@ -468,7 +468,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             if (Random.Range(0f, 1f) < 0.35f)
             {
                 var sp = Debris.Spawn(IceArt.Sparkle, p,
-                    Random.Range(0.2f, 0.35f), Magenta, fx, order: 44);
+                    Random.Range(0.2f, 0.35f), Magenta, fx, sortingOrder: 44);
                 sp.Velocity = -dir * Random.Range(2f, 5f) + Random.insideUnitCircle * 2f;
                 sp.Spin = Random.Range(-500f, 500f);
                 sp.MaxLife = 0.35f;
@@ -610,7 +610,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         {
             var a = Debris.Spawn(IceArt.Sparkle,
                 (Vector2)root.position + side * Random.Range(-r, r) + up * 0.3f,
-                Random.Range(0.18f, 0.3f), Magenta, fx, order: 8);
+                Random.Range(0.18f, 0.3f), Magenta, fx, sortingOrder: 8);
             a.Velocity = up * Random.Range(2f, 4.5f) + side * Random.Range(-0.8f, 0.8f);
             a.Spin = Random.Range(-400f, 400f);
             a.MaxLife = Random.Range(0.5f, 0.9f);
@@ -622,7 +622,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             var s = Debris.Spawn(IceArt.Glow,
                 (Vector2)root.position + side * Random.Range(-r * 0.7f, r * 0.7f) + up * 1.2f,
                 G(Random.Range(1f, 1.6f)),
-                new Color(0.06f, 0f, 0.1f, 0.5f), fx, order: 5);
+                new Color(0.06f, 0f, 0.1f, 0.5f), fx, sortingOrder: 5);
             s.Velocity = up * Random.Range(1.2f, 2.2f);
             s.Growth = 0.7f;
             s.MaxLife = Random.Range(0.7f, 1.1f);
@@ -859,7 +859,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             var d = Debris.Spawn(IceArt.Glow,
                 v.Pos[i] + v.Normal[i] * 0.2f,
                 G(Random.Range(0.7f, 1.2f)),
-                new Color(0.12f, 0.01f, 0.2f, 0.5f), fx, order: 5);
+                new Color(0.12f, 0.01f, 0.2f, 0.5f), fx, sortingOrder: 5);
             d.Velocity = v.Normal[i] * Random.Range(0.6f, 1.4f) + Vector2.up * 0.5f;
             d.Growth = 0.6f;
             d.MaxLife = Random.Range(0.7f, 1.1f);
@@ -872,7 +872,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             var i = Random.Range(0, n);
             var s = Debris.Spawn(IceArt.Sparkle,
                 v.Pos[i] + v.Normal[i] * v.Height[i],
-                Random.Range(0.18f, 0.3f), Magenta, fx, order: 10);
+                Random.Range(0.18f, 0.3f), Magenta, fx, sortingOrder: 10);
             s.Velocity = v.Normal[i] * Random.Range(0.5f, 1.5f);
             s.Spin = Random.Range(-400f, 400f);
             s.MaxLife = 0.4f;

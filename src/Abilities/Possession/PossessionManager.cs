@@ -109,7 +109,7 @@ namespace MiraVia.Abilities.Possession
         {
             Daze d = FindDaze(playerId);
             if (d == null || d.Remaining > Fix.Zero || d.RecoverTotal <= Fix.Zero) return Fix.One;
-            Fix f = Fix.One - Fix.Clamp01(d.Recover / d.RecoverTotal);
+            Fix f = Fix.Clamp01(d.Recover / d.RecoverTotal);
             // RecoverStartSpeed -> full speed
             return PossessionTuning.RecoverStartSpeed + (Fix.One - PossessionTuning.RecoverStartSpeed) * f;
         }
@@ -416,7 +416,7 @@ namespace MiraVia.Abilities.Possession
                     Fix cdv = spell == 3 ? PossessionTuning.OrbCooldown
                         : spell == 0 ? PossessionTuning.TapCooldown : PossessionTuning.FireballCooldown;
                     StartCooldown(c, PossessionTuning.Cooldown - cdv);
-                    Finish(c, spell == 3 ? PossessionLook.EndKind.Orbs : PossessionLook.EndKind.Fireballs);
+                    Finish(c, spell == 3 ? PossessionLook.EndKind.CastOrb : PossessionLook.EndKind.CastFire);
                     break;
                 }
                 case 4:

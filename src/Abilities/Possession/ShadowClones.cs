@@ -426,7 +426,7 @@ namespace MiraVia.Abilities.Possession
             // Setting each timer to the ability's cooldown makes it count as ready at once (Ready
             // checks timer >= cooldown).
             Recharge(owner);
-            ShadowCloneLook.OnRejoin(c, owner.Position);
+            ShadowCloneLook.OnRejoin(c, (Vector2)owner.Position);
         }
 
         private static void Recharge(Player owner)
@@ -516,7 +516,7 @@ namespace MiraVia.Abilities.Possession
                 var c = Spawn(gsh, player, id, pos, i);
                 if (c != null) made.Add(c);
             }
-            ShadowCloneLook.OnCast(owner, at, made);
+            ShadowCloneLook.OnCast(owner, (Vector2)at, made);
             return made.Count;
         }
 
