@@ -7,12 +7,12 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+public enum TextureFormat { RGBA32 = 4 }
+public enum FilterMode { Point, Bilinear }
+public enum TextureWrapMode { Repeat, Clamp }
 public enum SpriteMeshType { FullRect, Tight }
-public enum RenderTextureFormat { ARGB32, Default }
-public enum RenderTextureReadWrite { Default, Linear, sRGB }
+public enum RenderTextureFormat { ARGB32 }
+public enum RenderTextureReadWrite { sRGB }
 
 public class Texture : Object
 {
@@ -214,5 +214,4 @@ public static class Resources
         o.name = Path.GetFileNameWithoutExtension(path);
         return o;
     }
-    public static void UnloadUnusedAssets() => GC.Collect();
 }

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: the frame loop (Engine.Frame), coroutines, Time, Debug and Application (only what the plugin and game stand-in use).
+// Stand-in for the Unity engine: the frame loop (Engine.Frame), coroutines, Time and Debug (only what the plugin and game stand-in use).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -144,20 +144,8 @@ public static class Time
     public static float timeScale = 1f;
 }
 
-public enum LogType { Error, Assert, Warning, Log, Exception }
-
-public static class Application
-{
-    public delegate void LogCallback(string condition, string stackTrace, LogType type);
-    public static event LogCallback logMessageReceived;
-    public static bool isPlaying => true;
-    internal static void Raise(string msg, string trace, LogType type) => logMessageReceived?.Invoke(msg, trace, type);
-}
-
 public static class Debug
 {
-    public static void Log(object message) { Console.WriteLine(message); Application.Raise(message?.ToString(), "", LogType.Log); }
-    public static void LogWarning(object message) { Console.WriteLine("[Warning] " + message); Application.Raise(message?.ToString(), "", LogType.Warning); }
-    public static void LogError(object message) { Console.WriteLine("[Error] " + message); Application.Raise(message?.ToString(), "", LogType.Error); }
-    public static void LogException(Exception exception) { Console.WriteLine("[Exception] " + exception); Application.Raise(exception.Message, exception.StackTrace, LogType.Exception); }
+    public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
+    public static void LogException(Exception exception) => Console.WriteLine("[Exception] " + exception);
 }

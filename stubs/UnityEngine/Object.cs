@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
 public class Object
 {
@@ -166,7 +166,6 @@ public sealed class GameObject : Object
     public bool activeSelf => active;
     public bool activeInHierarchy => !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
     public bool CompareTag(string t) => tag == t;
-    public Scene scene => SceneManager.GetActiveScene();
 
     public void SetActive(bool value)
     {

@@ -4,11 +4,11 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum SpriteDrawMode { Simple, Sliced, Tiled }
-public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-public enum TextAlignment { Left, Center, Right }
-public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+public enum SpriteDrawMode { Simple }
+public enum SpriteMaskInteraction { None, VisibleInsideMask }
+public enum TextAnchor { MiddleCenter }
+public enum TextAlignment { Center }
+public enum FontStyle { Normal, Bold }
 
 public class Renderer : Component
 {
@@ -75,8 +75,6 @@ public sealed class LineRenderer : Renderer
         set => System.Array.Resize(ref points, value);
     }
     public void SetPosition(int index, Vector3 position) => points[index] = position;
-    public Vector3 GetPosition(int index) => points[index];
-    public void SetPositions(Vector3[] positions) { positionCount = positions.Length; positions.CopyTo(points, 0); }
 }
 
 [RequireComponent(typeof(MeshRenderer))]

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Transform parentRef;
     internal readonly List<Transform> children = new();
@@ -18,7 +18,6 @@ public class Transform : Component, IEnumerable
     public Transform root { get { var t = this; while (t.parentRef != null) t = t.parentRef; return t; } }
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
-    public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     public int GetSiblingIndex() => parentRef == null ? 0 : parentRef.children.IndexOf(this);
     public void SetSiblingIndex(int index)
     {
@@ -61,7 +60,6 @@ public class Transform : Component, IEnumerable
     public virtual Vector3 localPosition { get => localPos; set => localPos = value; }
     public Quaternion localRotation { get => localRot; set => localRot = value; }
     public Vector3 localScale { get => localScl; set => localScl = value; }
-    public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
     public Vector3 position
     {
@@ -90,7 +88,6 @@ public class Transform : Component, IEnumerable
         Vector3 v = Quaternion.Inverse(localRot) * (p - localPosition);
         return new(Div(v.x, localScl.x), Div(v.y, localScl.y), Div(v.z, localScl.z));
     }
-    public void Translate(Vector3 t) => position += rotation * t;
     public void Rotate(Vector3 eulers) => localRot = localRot * Quaternion.Euler(eulers);
     public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle));
 

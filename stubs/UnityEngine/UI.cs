@@ -9,7 +9,7 @@ public class Graphic : Behaviour
 
 public class Image : Graphic
 {
-    public enum Type { Simple, Sliced, Tiled, Filled }
+    public enum Type { Simple, Sliced }
     public Sprite sprite;
     public Type type;
 }

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using BoplFixedMath;
 using UnityEngine;
 
-public enum Language { English, Turkish, German, French, Spanish }
+public enum Language { English, Turkish, German }
 
 public class NamedSprite
 {

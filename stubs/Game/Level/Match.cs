@@ -172,11 +172,6 @@ public static class Match
         p.mouseWorldPos = new Vector2(x, y);
         Inputs[id].MouseSet = true;
     }
-    public static void ClearInputs(int id)
-    {
-        new Player.InputProfile().Clone(Device(id));
-        Inputs[id].MouseSet = false;
-    }
 
     // ---- events ----
     // killPlayer of the victim in the killer's name (a clone id finds the clone's body); false when nobody died.
@@ -244,7 +239,6 @@ public static class Match
     // The living body of a player or clone.
     public static SlimeController SlimeOf(int id) => Object.FindObjectsOfType<SlimeController>().FirstOrDefault(s => s.playerNumber == id);
     public static IEnumerable<SlimeController> Bodies => Object.FindObjectsOfType<SlimeController>();
-    public static StickyRoundedRectangle[] PlatformsInScene => Object.FindObjectsOfType<StickyRoundedRectangle>();
     public static bool RoundOver => !GameSessionHandler.Get().GameInProgress;
 
     public static string Describe(Player p)

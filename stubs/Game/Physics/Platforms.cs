@@ -1,5 +1,4 @@
 // Stand-in for the game's platforms, level constants, kill zones and explosions (only what the plugin uses).
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BoplFixedMath;
 using UnityEngine;
@@ -87,26 +86,8 @@ public class KillZone : MonoBehaviour, ICollisionListener
     }
 }
 
-// A blast: kills each player its collider touches once, in its owner's name, then goes away.
-public class Explosion : MonoBehaviour, ICollisionListener
+// A blast in its owner's name (only the shared debris code makes one; no job here does).
+public class Explosion : MonoBehaviour
 {
     public int PlayerOwnerId;
-    public float lifetime = 0.25f;
-    private float age;
-    private HashSet<int> hit;
-
-    private void Awake() => hit = new HashSet<int>();
-
-    public void OnCollide(CollisionInformation collision)
-    {
-        if (collision.layer != LayerMask.NameToLayer("Player") || collision.pp.fixTrans == null || !hit.Add(collision.pp.instanceId)) return;
-        PlayerCollision pc = collision.pp.fixTrans.GetComponent<PlayerCollision>();
-        if (pc != null) pc.killPlayer(PlayerOwnerId, true, false, CauseOfDeath.Explosion);
-    }
-
-    private void Update()
-    {
-        age += Time.deltaTime;
-        if (age >= lifetime) Destroy(gameObject);
-    }
 }

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using BoplFixedMath;
 using UnityEngine;
 
-public enum CauseOfDeath { Other, Killzone, Projectile, Melee, Explosion, SELF_ON_DEATH }
+public enum CauseOfDeath { Other, Killzone, Projectile, Melee, SELF_ON_DEATH }
 
 public enum ReviveStatus { Empty, Revive }
 
