@@ -44,7 +44,7 @@ static void Run(string[] a)
                 .Select(m => new MatchPlayer(int.Parse(m.Groups[1].Value), m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : int.Parse(m.Groups[1].Value),
                     m.Groups[4].Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) { KeyboardAndMouse = m.Groups[3].Value == "*" })
                 .ToArray();
-            Match.Start(players);
+            Match.NextLevel(players);
             Show();
             break;
         case "press": Match.Press(N(1), N(2)); break;

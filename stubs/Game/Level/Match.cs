@@ -138,13 +138,13 @@ public static class Match
         for (int i = 0; i < frames; i++) Engine.Frame(FrameTime);
     }
 
-    // The next level: the game's PreLevelLoad, a fresh scene, the same players again.
-    public static void NextLevel()
+    // The next level: the game's PreLevelLoad, a fresh scene, the given players or the same again.
+    public static void NextLevel(MatchPlayer[] players = null)
     {
         Updater.PreLevelLoad();
         SceneManager.LoadScene(LevelScene);
         Grid = null;
-        Start(roster);
+        Start(players ?? roster);
     }
 
     // ---- inputs (as a human's device; copied into the player by its InputUpdater each frame) ----
