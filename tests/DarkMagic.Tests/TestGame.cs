@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using BepInEx.Bootstrap;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -29,12 +28,7 @@ internal static class TestGame
     }
 
     // A fresh level (through the game's PreLevelLoad, which the plugin patches) with these players.
-    public static void NewMatch(params MatchPlayer[] players)
-    {
-        Updater.PreLevelLoad();
-        SceneManager.LoadScene(Match.LevelScene);
-        Match.Start(players);
-    }
+    public static void NewMatch(params MatchPlayer[] players) => Match.NextLevel(players);
 
     public static void Boot() { }
 }
