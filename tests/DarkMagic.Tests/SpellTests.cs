@@ -1,3 +1,4 @@
+using System.Linq;
 using BoplFixedMath;
 using MiraVia.Abilities.Possession;
 using UnityEngine;
@@ -117,8 +118,15 @@ public class SpellTests
         Match.Jump(4, false);
         Match.Run(1.6f);
         Assert.False(P(4).IsAlive);
-        Match.Run(8f);
+        for (int i = 0; i < 480 && DarkSpells.Thorns.Count > 0; i++) Match.Run(Match.FrameTime);
         Assert.Empty(DarkSpells.Thorns);
+
+        // Run out, the field has faded away; its last fade-out after it leaves keeps the spikes gone.
+        Match.Run(Match.FrameTime);
+        SpriteRenderer[] spikes = Object.FindObjectsOfType<SpriteRenderer>()
+            .Where(r => r.sprite == PossessionArt.Thorn && r.transform.parent.name == "ZalreDor_DarkThorns").ToArray();
+        Assert.NotEmpty(spikes);
+        Assert.All(spikes, r => Assert.True(r.transform.localScale.x < 0.05f));
     }
 
     [Fact]

@@ -692,8 +692,10 @@ internal sealed class DarkSpellLook : MonoBehaviour
                     continue;
                 }
 
-                // Yok olurken görünüm olarak da dağılsın.
-                DrawThornField(v, dt, 1f - v.Gone / 0.35f);
+                // Yok olurken görünüm olarak da dağılsın. A field that ran out has already faded,
+                // so the fade goes on from its last strength.
+                DrawThornField(v, dt, Mathf.Min(Mathf.Clamp01((float)v.Field.Remaining / FadeTime),
+                    1f - v.Gone / 0.35f));
             }
         }
 

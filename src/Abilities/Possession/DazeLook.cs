@@ -82,7 +82,7 @@ internal sealed class DazeLook : MonoBehaviour
         }
         else
         {
-            // Full strength while the daze lasts, then fading as Recover counts down toward zero;
+            // Full strength while the daze lasts, then fading as Recover counts up to RecoverTotal;
             // the 0.01 floor keeps a zero RecoverTotal from dividing by zero.
             life = d.Remaining > Fix.Zero ? 1f : 1f - Mathf.Clamp01((float)d.Recover /
                 Mathf.Max(0.01f, (float)d.RecoverTotal));

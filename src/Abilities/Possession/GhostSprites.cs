@@ -294,7 +294,7 @@ namespace MiraVia.Abilities.Possession
                             1 - Mathf.Abs(Mathf.Sin(y * 0.7f - x * 0.25f + 1.3f)) / 0.1f);
                         // For example, edge 7 gives full vein strength and edge 2 or less gives
                         // none.
-                        float vein = Mathf.Clamp01(horizontal) * Mathf.Clamp01((7 - edge) / 5f);
+                        float vein = Mathf.Clamp01(horizontal) * Mathf.Clamp01((edge - 2) / 5f);
                         Color fill = Color.Lerp(new Color(1f, 0.97f, 0.97f, 1f), new Color(1f, 0.82f, 0.82f, 1f), Mathf.Clamp01((4 - edge) / 4f));
                         fill = Color.Lerp(fill, new Color(0.85f, 0.05f, 0.08f, 1f), vein);
                         px[i] = fill;

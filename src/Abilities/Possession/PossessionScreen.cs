@@ -362,6 +362,7 @@ namespace MiraVia.Abilities.Possession
             // Clears the static reference so the next Get builds a fresh screen.
             if (instance == this) instance = null;
             if (grayTex != null) Object.Destroy(grayTex);
+            if (graySprite != null) Object.Destroy(graySprite);
             if (gray != null && gray.transform.parent == null) Object.Destroy(gray.gameObject);
         }
     }

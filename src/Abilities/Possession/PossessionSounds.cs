@@ -325,12 +325,12 @@ namespace MiraVia.Abilities.Possession
             catch (Exception e) { Plugin.Log.LogDebug("Dongu calinamadi: " + e.Message); return null; }
         }
 
-        public static AudioSource StartDrone() { Game("startAura"); return Loop(drone, "Drone", 0.2f); }
+        public static AudioSource StartDrone() { Load(); Game("startAura"); return Loop(drone, "Drone", 0.2f); }
         /// <summary>
         /// Starts silent. The caller is expected to raise the volume through SetVolume.
         /// </summary>
-        public static AudioSource StartStrain() { return Loop(strain, "Strain", 0f); }
-        public static AudioSource StartDizzy() { return Loop(dizzy, "Dizzy", 0.35f); }
+        public static AudioSource StartStrain() { Load(); return Loop(strain, "Strain", 0f); }
+        public static AudioSource StartDizzy() { Load(); return Loop(dizzy, "Dizzy", 0.35f); }
 
         public static void Whisper(float volume)
         {
