@@ -307,10 +307,9 @@ namespace MiraVia.Abilities.Possession
                         float fill = 1f - Mathf.Clamp01(d / 0.04f);
                         // A 0.10-wide dark brown band inside the edge forms the outline. The
                         // interior shades from pale yellow at the centre to gold at the edge.
-                        Color col = d > -0.10f
+                        px[y * S + x] = d > -0.10f
                             ? new Color(0.35f, 0.22f, 0.02f, fill)
                             : Color.Lerp(new Color(1f, 0.97f, 0.60f, 1f), new Color(1f, 0.78f, 0.15f, 1f), r / edge);
-                        px[y * S + x] = col;
                     }
                 return star = Make(px, S, S, new Vector2(0.5f, 0.5f));
             }
@@ -344,16 +343,16 @@ namespace MiraVia.Abilities.Possession
                     // A zero-length segment is a dot, slightly wider than the stroke.
                     Line(buf, S, S, 0f, -0.72f, 0f, -0.74f, w * 1.3f, 0f);
                 }
-                float[] a = new float[S * S], cc = new float[S * S];
-                Q(cc, 0.16f);
+                float[] a = new float[S * S], outline = new float[S * S];
+                Q(outline, 0.16f);
                 Q(a, 0.09f);
                 px = new Color[a.Length];
                 for (int i = 0; i < px.Length; i++)
                 {
                     // The white fill blends over the dark outline. Alpha is the larger of the two,
                     // so the outline shows only where it extends past the fill.
-                    Color c = Color.Lerp(new Color(0.10f, 0.05f, 0.20f, cc[i]), new Color(1f, 1f, 1f, 1f), a[i]);
-                    c.a = Mathf.Max(cc[i], a[i]);
+                    Color c = Color.Lerp(new Color(0.10f, 0.05f, 0.20f, outline[i]), new Color(1f, 1f, 1f, 1f), a[i]);
+                    c.a = Mathf.Max(outline[i], a[i]);
                     px[i] = c;
                 }
                 return question = Make(px, S, S, new Vector2(0.5f, 0.5f));
@@ -416,10 +415,10 @@ namespace MiraVia.Abilities.Possession
                         // rim shading, a crisp outer rim and a highlight at the upper left
                         float rim = Mathf.Pow(Mathf.Clamp01((r - 0.45f) / 0.5f), 3f) * fill;
                         float ring = Mathf.Clamp01(1f - Mathf.Abs(r - 0.93f) / 0.03f);
-                        float spec = (px + 0.42f), specY = (py - 0.45f);
+                        float specX = (px + 0.42f), specY = (py - 0.45f);
                         // The highlight is an ellipse centred at (-0.42, 0.45), stretched sideways
                         // by the smaller x weight.
-                        float highlight = Mathf.Clamp01(1f - Mathf.Sqrt(spec * spec * 1.6f + specY * specY * 4f) / 0.22f);
+                        float highlight = Mathf.Clamp01(1f - Mathf.Sqrt(specX * specX * 1.6f + specY * specY * 4f) / 0.22f);
                         a[y * S + x] = Mathf.Max(Mathf.Max(0.10f * fill, rim * 0.7f), Mathf.Max(ring, highlight * highlight * 0.9f));
                     }
                 return bubble = Make(FromAlpha(a, Color.white), S, S, new Vector2(0.5f, 0.5f));
@@ -510,11 +509,10 @@ namespace MiraVia.Abilities.Possession
         // to the 16:9 aspect.
         private static float EdgeFactor(float u, float v, float start)
         {
-            // The name is kept as is. It measures horizontal distance to the frame, with 0 at the
-            // left or right edge.
-            float elongated = 1f - Mathf.Abs(u);
-            float wide = (1f - Mathf.Abs(v)) * (9f / 16f);
-            float g = Mathf.Min(elongated, wide);
+            // Horizontal distance to the frame, with 0 at the left or right edge.
+            float toSideEdge = 1f - Mathf.Abs(u);
+            float toTopBottomEdge = (1f - Mathf.Abs(v)) * (9f / 16f);
+            float g = Mathf.Min(toSideEdge, toTopBottomEdge);
             // Pixels further than start from every edge get 0. For example, with start 0.26 and u
             // = 0.9, the result is 1 - 0.1 / 0.26, about 0.62.
             return Mathf.Clamp01(1f - g / start);

@@ -151,18 +151,18 @@ namespace MiraVia.Abilities.Possession
                 // cast by the excepted player, is skipped.
                 if (c.FieldRadius <= Fix.Zero || c.FieldScale >= Fix.One || c.PlayerId == exceptPlayer) continue;
                 // FieldRadius is a plain distance, so the squared check compares against its
-                // square; the name rSqr still holds the radius itself, not its square.
-                Fix rSqr = c.FieldRadius;
+                // square.
+                Fix radius = c.FieldRadius;
                 Fix d2 = Vec2.SqrMagnitude(p - c.Center);
-                if (d2 >= rSqr * rSqr) continue;
+                if (d2 >= radius * radius) continue;
                 Fix d = Fix.Sqrt(d2);
-                Fix inner = rSqr * (Fix.One - PossessionTuning.FieldEdge);
+                Fix inner = radius * (Fix.One - PossessionTuning.FieldEdge);
                 // Full FieldScale inside the inner ring, then a linear ramp to 1 at the edge.
                 // Example: radius 4, FieldEdge 0.25 gives inner 3, so a point at 3.5 gets
                 // FieldScale + (1 - FieldScale) * 0.5. The Max keeps the division finite when the
                 // ring is thin.
                 Fix fs = (d <= inner) ? c.FieldScale
-                    : c.FieldScale + (Fix.One - c.FieldScale) * (d - inner) / Fix.Max((Fix)0.01, rSqr - inner);
+                    : c.FieldScale + (Fix.One - c.FieldScale) * (d - inner) / Fix.Max((Fix)0.01, radius - inner);
                 // Overlapping fields do not multiply; the point takes the slowest single field.
                 if (fs < s) s = fs;
             }
@@ -410,12 +410,12 @@ namespace MiraVia.Abilities.Possession
                     if (d == Vec2.zero) d = TowardNearest(c.PlayerId, o);
                     d = Vec2.NormalizedSafe(d);
                     if (spell == 3) VoidOrbs.Cast(c.PlayerId, o + d * (Fix)1.2, d);
-                    else DarkSpells.CastFireballs(c.PlayerId, o + d * (Fix)1.1, d, spell == 0 ? 1 : 3);
+                    else DarkSpells.CastFireballs(c.PlayerId, o + d * (Fix)1.1, d, spell == 0 ? 1 : PossessionTuning.Fireballs);
                     // Each spell starts its timer at Cooldown minus its own value, so a cheaper
                     // spell waits less. Example: Cooldown 10 and TapCooldown 3 leave 7 seconds.
-                    Fix cdv = spell == 3 ? PossessionTuning.OrbCooldown
+                    Fix spellCooldown = spell == 3 ? PossessionTuning.OrbCooldown
                         : spell == 0 ? PossessionTuning.TapCooldown : PossessionTuning.FireballCooldown;
-                    StartCooldown(c, PossessionTuning.Cooldown - cdv);
+                    StartCooldown(c, PossessionTuning.Cooldown - spellCooldown);
                     Finish(c, spell == 3 ? PossessionLook.EndKind.CastOrb : PossessionLook.EndKind.CastFire);
                     break;
                 }
@@ -695,10 +695,10 @@ namespace MiraVia.Abilities.Possession
             c.Ability?.SetCoolDown(PossessionTuning.Cooldown);
             if (c.Slime == null || c.Slime.IsDestroyed) return;
             Fix[] timers = timersRef(c.Slime);
-            List<AbilityMonoBehaviour> abs = abilitiesRef(c.Slime);
-            if (timers == null || abs == null) return;
-            for (int i = 0; i < abs.Count && i < timers.Length; i++)
-                if (abs[i] != null && abs[i] == c.Ability)
+            List<AbilityMonoBehaviour> abilities = abilitiesRef(c.Slime);
+            if (timers == null || abilities == null) return;
+            for (int i = 0; i < abilities.Count && i < timers.Length; i++)
+                if (abilities[i] != null && abilities[i] == c.Ability)
                     timers[i] = Fix.Max(Fix.Zero, fromSeconds);
         }
 

@@ -38,13 +38,13 @@ namespace MiraVia.Abilities.Possession
             // The ability is only exited while the object is active in the hierarchy.
             if (ability != null && __instance.gameObject.activeInHierarchy)
             {
-                FixTransform p = __instance.GetComponent<FixTransform>();
+                FixTransform fixTransform = __instance.GetComponent<FixTransform>();
                 // A failed ability exit is only logged, and the rescue below still runs.
                 try
                 {
                     ability.ExitAbility(new AbilityExitInfo
                     {
-                        position = p != null ? p.position : Vec2.zero,
+                        position = fixTransform != null ? fixTransform.position : Vec2.zero,
                         isDead = false
                     });
                 }
@@ -81,12 +81,12 @@ namespace MiraVia.Abilities.Possession
                 !PossessionManager.ShouldRescue(holder.GetPlayerId(), Constants.ENVIRONMENTAL_PLAYER_ID))
                 return true;
 
-            PlayerCollision collision2 = go.GetComponent<PlayerCollision>();
-            if (collision2 != null)
+            PlayerCollision playerCollision = go.GetComponent<PlayerCollision>();
+            if (playerCollision != null)
             {
                 // The hit goes through killPlayer so the rescue Prefix above handles it. Returning
                 // false skips the KillZone's own handling.
-                collision2.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, false, true, CauseOfDeath.Killzone);
+                playerCollision.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, false, true, CauseOfDeath.Killzone);
                 return false;
             }
 
@@ -148,9 +148,9 @@ namespace MiraVia.Abilities.Possession
             // direction instead of a jittery one.
             dir = dir.sqrMagnitude < 0.2f ? Vector2.zero : dir.normalized;
 
-            Player.InputProfile p = human.GetRawInputProfile();
-            if (p != null)
-                p.joystickAngleByte = Player.InputProfile.JoyStickAngleByteFromVector((Vec2)dir);
+            Player.InputProfile profile = human.GetRawInputProfile();
+            if (profile != null)
+                profile.joystickAngleByte = Player.InputProfile.JoyStickAngleByteFromVector((Vec2)dir);
         }
     }
 
@@ -303,20 +303,20 @@ namespace MiraVia.Abilities.Possession
         }
 
         // Yatay tuslari ve joystick yon byte'ini yatay eksende aynalar.
-        internal static void Mirror(Player.InputProfile i)
+        internal static void Mirror(Player.InputProfile profile)
         {
-            bool t = i.a_IS_DOWN;
-            i.a_IS_DOWN = i.d_IS_DOWN;
-            i.d_IS_DOWN = t;
+            bool t = profile.a_IS_DOWN;
+            profile.a_IS_DOWN = profile.d_IS_DOWN;
+            profile.d_IS_DOWN = t;
             // A zero byte is left as is.
-            if (i.joystickAngleByte != 0)
+            if (profile.joystickAngleByte != 0)
             {
-                Vec2 f = Player.InputProfile.inputVectorFromByte(i.joystickAngleByte);
+                Vec2 f = Player.InputProfile.inputVectorFromByte(profile.joystickAngleByte);
                 byte m = Player.InputProfile.JoyStickAngleByteFromVector(new Vec2(-f.x, f.y));
                 // A zero byte is never written, so a held direction is not turned into a zero byte
                 // by the round trip through the vector.
                 if (m != 0)
-                    i.joystickAngleByte = m;
+                    profile.joystickAngleByte = m;
             }
         }
     }
