@@ -66,7 +66,7 @@ namespace MiraVia.Abilities.Possession
 
         private SpriteRenderer sigil, sigilGlow;
         private readonly SpriteRenderer[] pips = new SpriteRenderer[5];
-        private readonly LineRenderer[] aimLines = new LineRenderer[3];
+        private readonly LineRenderer[] aimLines = new LineRenderer[PossessionTuning.Fireballs];
         private LineRenderer platformPreview;
         private int spellPhase;
         private float sigilPop = 1f;
@@ -499,10 +499,10 @@ namespace MiraVia.Abilities.Possession
             {
                 case EndKind.Cancelled:
                     Unpose();
-                    Vector2 c = BodyCenter();
+                    Vector2 center = BodyCenter();
                     for (int i = 0; i < 16; i++)
                     {
-                        Debris s = Debris.Spawn(IceArt.Glow, (Vector3)c, UnityEngine.Random.Range(0.8f, 1.6f), new Color(0.2f, 0.05f, 0.3f, 0.6f), fx, 10);
+                        Debris s = Debris.Spawn(IceArt.Glow, (Vector3)center, UnityEngine.Random.Range(0.8f, 1.6f), new Color(0.2f, 0.05f, 0.3f, 0.6f), fx, 10);
                         s.Velocity = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(4f, 9f); s.Drag = 3f; s.Growth = 1f; s.MaxLife = 0.6f; s.FadeStart = 0.3f;
                     }
                     PossessionSounds.Cancel();
@@ -592,7 +592,7 @@ namespace MiraVia.Abilities.Possession
             // A negative strength means the live Charge phase, which poses the body and draws the
             // sigil. Any other value is a fade multiplier, used by Collapse (1 down to 0) and Rise
             // (0).
-            float strength_ = strength < 0f ? 1f : strength;
+            float intensity = strength < 0f ? 1f : strength;
             Vector2 center = BodyCenter();
             Vector2 up = BodyUp();
             float bs = BodyScale();
@@ -605,7 +605,7 @@ namespace MiraVia.Abilities.Possession
             {
             float idleFall = AnimLength(CastAnim("idleToFall"));
             float fallLoop = AnimLength(CastAnim("fallToLoop"));
-            Sprite charge = chargeT < idleFall
+            Sprite frame = chargeT < idleFall
                 ? FrameAt("idleToFall", chargeT, false)
                 : chargeT < idleFall + fallLoop
                     ? FrameAt("fallToLoop", chargeT - idleFall, false)
@@ -613,7 +613,7 @@ namespace MiraVia.Abilities.Possession
             // The lift builds over 1.5 s after the fall animation starts. It reaches 0.3 + 0.25·k
             // body units, plus a small bob, and is clamped at zero below.
             float lift = (Mathf.Clamp01((chargeT - idleFall) / 1.5f) * (0.3f + 0.25f * k) + 0.05f * Mathf.Sin(t * 3f)) * bs;
-            Pose(charge, Mathf.Max(0f, lift));
+            Pose(frame, Mathf.Max(0f, lift));
             // Above 60 % charge the body jitters, up to 0.03 units at full charge.
             if (canShape && k > 0.6f) spriteT.localPosition += (Vector3)(UnityEngine.Random.insideUnitCircle * 0.03f * (k - 0.6f) / 0.4f);
 
@@ -623,14 +623,14 @@ namespace MiraVia.Abilities.Possession
             }
             else
             {
-                FadeSigil(strength_);
+                FadeSigil(intensity);
             }
 
             float r1 = (1.6f + 2.8f * k) * bs;
             float r2 = (0.8f + 1.4f * k) * bs;
             // The square root makes the circles appear quickly. At k = 1/12, ramp is sqrt(0.25) =
             // 0.5, and at k ≥ 1/3 it is full.
-            float ramp = Mathf.Sqrt(Mathf.Clamp01(k * 3f)) * strength_;
+            float ramp = Mathf.Sqrt(Mathf.Clamp01(k * 3f)) * intensity;
             float spin = 25f + 60f * k;
 
             PlaceFlat(circleA, ground, angle, r1 * 2f / circleSize, t * spin, new Color(circleColor.r, circleColor.g, circleColor.b, 0.9f * ramp));
@@ -644,17 +644,17 @@ namespace MiraVia.Abilities.Possession
 
             aura.transform.position = center;
             aura.transform.localScale = Vector3.one * (6f + 12f * k) * bs * glow / glowSize;
-            aura.color = new Color(0.3f, 0.06f, 0.5f, (0.45f + 0.4f * k) * strength_);
+            aura.color = new Color(0.3f, 0.06f, 0.5f, (0.45f + 0.4f * k) * intensity);
             auraCore.transform.position = center;
             auraCore.transform.localScale = Vector3.one * (4f + 5f * k) * bs / glowSize;
-            auraCore.color = new Color(0.04f, 0f, 0.07f, (0.45f + 0.45f * k) * strength_);
+            auraCore.color = new Color(0.04f, 0f, 0.07f, (0.45f + 0.45f * k) * intensity);
 
             // Sütun ayakların yerden fışkırıyormuş gibi katılaşıyor.
             float grow = Mathf.Clamp01((k - 0.25f) / 0.75f);
             pillar.transform.position = center + up * (2f + 5f * grow) * bs;
             pillar.transform.rotation = Quaternion.Euler(0f, 0f, angle);
             pillar.transform.localScale = new Vector3((1.6f + 1.2f * grow) * bs * (0.9f + 0.1f * Mathf.Sin(t * 13f)) / glowSize, (4f + 12f * grow) * bs / glowSize, 1f);
-            pillar.color = new Color(0.45f, 0.18f, 0.85f, 0.5f * grow * strength_);
+            pillar.color = new Color(0.45f, 0.18f, 0.85f, 0.5f * grow * intensity);
 
             // Platformun yüzeyindeki çatlak.
             if (crack != null)
@@ -663,10 +663,10 @@ namespace MiraVia.Abilities.Possession
                 crack.transform.position = ground;
                 crack.transform.rotation = Quaternion.Euler(0f, 0f, angle);
                 crack.transform.localScale = new Vector3(crackScale, crackScale * 0.75f, 1f);
-                crack.color = new Color(0.18f, 0.02f, 0.3f, Mathf.Clamp01(k * 2.5f) * 0.9f * strength_);
+                crack.color = new Color(0.18f, 0.02f, 0.3f, Mathf.Clamp01(k * 2.5f) * 0.9f * intensity);
                 crackGlow.transform.position = ground;
                 crackGlow.transform.localScale = new Vector3((2f + 6f * k) * bs / glowSize, (1.2f + 3f * k) * bs / glowSize, 1f);
-                crackGlow.color = new Color(0.45f, 0.15f, 0.8f, (0.2f + 0.35f * k) * glow * strength_);
+                crackGlow.color = new Color(0.45f, 0.15f, 0.8f, (0.2f + 0.35f * k) * glow * intensity);
             }
 
             // Runlar bedenin etrafında.
@@ -674,7 +674,7 @@ namespace MiraVia.Abilities.Possession
             {
                 // Rune i starts to appear at k = i/7 and is fully visible 1/6 later. For example,
                 // rune 6 starts at 0.857 and is full at about 1.0.
-                float appear = Mathf.Clamp01((k - i / 7f) * 6f) * strength_;
+                float appear = Mathf.Clamp01((k - i / 7f) * 6f) * intensity;
                 float a = t * (0.8f + 0.8f * k) + i * Mathf.PI * 2f / runes.Length;
                 float dist = (1.8f + 0.6f * k) * bs;
                 Vector2 pos = center + new Vector2(Mathf.Cos(a) * dist, Mathf.Sin(a) * dist * 0.55f + 0.25f * Mathf.Sin(t * 2f + i) + 0.3f * bs);
@@ -702,9 +702,9 @@ namespace MiraVia.Abilities.Possession
 
             // Once faded to near nothing, no particles, bolts, sounds or shake are spawned, and
             // bolt lifetimes are not counted down here.
-            if (strength_ <= 0.01f) return;
+            if (intensity <= 0.01f) return;
             // Zerre ve duman bedenden yatay taşar.
-            moteAcc += dt * (14f + 40f * k) * strength_;
+            moteAcc += dt * (14f + 40f * k) * intensity;
             // The accumulator turns a fractional rate into whole spawns and carries the remainder
             // to the next frame. At k = 1 this gives about 54 motes per second.
             while (moteAcc >= 1f)
@@ -713,7 +713,7 @@ namespace MiraVia.Abilities.Possession
                 float a = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
                 Vector2 pos = ground + new Vector2(Mathf.Cos(a) * r1 * UnityEngine.Random.Range(0.3f, 1f), Mathf.Sin(a) * r1 * 0.3f);
                 Debris m = Debris.Spawn(UnityEngine.Random.Range(0f, 1f) < 0.3f ? IceArt.Sparkle : IceArt.Glow, (Vector3)pos, UnityEngine.Random.Range(0.25f, 0.55f) * bs, UnityEngine.Random.Range(0f, 1f) < 0.5f ? new Color(0.85f, 0.65f, 1f, 0.95f) : new Color(1f, 1f, 1f, 0.9f), fx, 13);
-                m.Velocity = up * UnityEngine.Random.Range(2f, 5f) * bs + (Vector2)UnityEngine.Random.insideUnitCircle * 0.5f;
+                m.Velocity = up * UnityEngine.Random.Range(2f, 5f) * bs + UnityEngine.Random.insideUnitCircle * 0.5f;
                 m.Spin = UnityEngine.Random.Range(-200f, 200f); m.MaxLife = UnityEngine.Random.Range(0.6f, 1.1f); m.FadeIn = 0.1f; m.FadeStart = 0.5f;
             }
             for (int i = 0; i < 2; i++)
@@ -722,7 +722,7 @@ namespace MiraVia.Abilities.Possession
                 // Two streams half a cycle apart rise 3 body units, then wrap back to the ground.
                 float p = Mathf.Repeat(t * 1.6f + i * 0.5f, 1f);
                 Vector2 pos = ground + up * p * 3f * bs + new Vector2(-up.y, up.x) * Mathf.Sin(ph) * (1.2f - 0.5f * p) * bs;
-                Debris cr = Debris.Spawn(IceArt.Glow, (Vector3)pos, (0.45f + 0.3f * k) * bs, new Color(0.75f, 0.5f, 1f, 0.8f * strength_), fx, Mathf.Cos(ph) > 0f ? 14 : 0); // gövdenin önünden/arkasından
+                Debris cr = Debris.Spawn(IceArt.Glow, (Vector3)pos, (0.45f + 0.3f * k) * bs, new Color(0.75f, 0.5f, 1f, 0.8f * intensity), fx, Mathf.Cos(ph) > 0f ? 14 : 0); // gövdenin önünden/arkasından
                 cr.MaxLife = 0.35f; cr.Growth = -1.5f;
             }
 
@@ -751,7 +751,7 @@ namespace MiraVia.Abilities.Possession
                 bloom.GrowX = 2.5f; bloom.MaxLife = 0.8f; bloom.FadeStart = 0.3f;
             }
 
-            smokeAcc += dt * (10f + 50f * k) * strength_;
+            smokeAcc += dt * (10f + 50f * k) * intensity;
             while (smokeAcc >= 1f)
             {
                 smokeAcc--;
@@ -762,12 +762,12 @@ namespace MiraVia.Abilities.Possession
                 Debris sm = Debris.Spawn(IceArt.Glow, (Vector3)pos, UnityEngine.Random.Range(1.6f, 3f) * bs,
                     UnityEngine.Random.Range(0f, 1f) < 0.6f ? new Color(0.08f, 0f, 0.12f, 0.7f) : new Color(0.5f, 0.18f, 0.85f, 0.6f), fx, 3);
                 // Smoke moves both inward and sideways, so it spirals into the body.
-                sm.Velocity = inward.normalized * UnityEngine.Random.Range(3f, 6f) + (Vector2)new Vector2(-inward.y, inward.x).normalized * UnityEngine.Random.Range(3f, 5f);
+                sm.Velocity = inward.normalized * UnityEngine.Random.Range(3f, 6f) + new Vector2(-inward.y, inward.x).normalized * UnityEngine.Random.Range(3f, 5f);
                 sm.Growth = -0.6f; sm.MaxLife = UnityEngine.Random.Range(0.6f, 1f); sm.FadeIn = 0.15f; sm.FadeStart = 0.5f;
             }
 
             // Alanın kenarından çıkan mırıltılar bu bedene akıyor.
-            wispAcc += dt * 18f * k * strength_;
+            wispAcc += dt * 18f * k * intensity;
             while (wispAcc >= 1f && fieldRadius > 1f)
             {
                 wispAcc--;
@@ -808,7 +808,7 @@ namespace MiraVia.Abilities.Possession
             if (drone != null)
             {
                 drone.pitch = 0.7f + 0.55f * k;
-                PossessionSounds.SetVolume(drone, (0.15f + 0.5f * k) * strength_);
+                PossessionSounds.SetVolume(drone, (0.15f + 0.5f * k) * intensity);
             }
             if (UnityEngine.Random.Range(0f, 1f) < dt * (0.3f + 1.5f * k))
                 PossessionSounds.Whisper(0.25f + 0.5f * k);
@@ -979,7 +979,7 @@ namespace MiraVia.Abilities.Possession
             sigilGlow.color = Color.clear;
         }
 
-        private static void PlaceFlat(SpriteRenderer r, Vector2 at, float angle, float scale, float spin, Color c)
+        private static void PlaceFlat(SpriteRenderer r, Vector2 at, float angle, float scale, float spin, Color color)
         {
             Transform holder = r.transform.parent;
             holder.position = at;
@@ -987,7 +987,7 @@ namespace MiraVia.Abilities.Possession
             // The Y scale is squashed to 0.32 so the circle reads as lying flat on the ground.
             holder.localScale = new Vector3(scale, scale * 0.32f, 1f);
             r.transform.localRotation = Quaternion.Euler(0f, 0f, spin);
-            r.color = c;
+            r.color = color;
         }
 
         private void Bolt(Vector2 from, Vector2 to)
@@ -1041,13 +1041,13 @@ namespace MiraVia.Abilities.Possession
                 Pose(FrameAt("easeOutSpellCast", phaseT, false), 0.3f * BodyScale() * (1f - phaseT / pull));
                 return;
             }
-            float t2 = phaseT - pull;
+            float fallT = phaseT - pull;
             float dur = AnimLength(CastAnim("idleToFall")) * 0.8f;
             // Plays the fall backwards at 1.25× speed, so it finishes in 0.8 of its length, which
             // is the dur above.
-            Pose(FrameAt("idleToFall", t2 / 0.8f, false, true), 0f);
-            // True only on the frame where t2 crosses dur, so the dust burst fires once.
-            if (t2 >= dur && t2 - Time.deltaTime < dur)
+            Pose(FrameAt("idleToFall", fallT / 0.8f, false, true), 0f);
+            // True only on the frame where fallT crosses dur, so the dust burst fires once.
+            if (fallT >= dur && fallT - Time.deltaTime < dur)
             {
                 // Yere değer değmez tek seferlik sıçrama.
                 Vector2 feet = Feet();
@@ -1140,9 +1140,9 @@ namespace MiraVia.Abilities.Possession
             // hovers.
             if (Mathf.Abs(v.x) > 0.001f) ghostRight = v.x > 0f;
             lastGhost = ghostPos;
-            float idle = Mathf.Clamp01(1f - (float)c.T / (float)PossessionTuning.HuntTime);
+            float timeLeft = Mathf.Clamp01(1f - (float)c.T / (float)PossessionTuning.HuntTime);
             // In the final 30 % of hunt time, the ghost blinks 12 times per second as a warning.
-            float alpha = idle < 0.3f && Mathf.Repeat(t * 6f * 2f, 1f) < 0.5f ? 0.45f : 0.9f;
+            float alpha = timeLeft < 0.3f && Mathf.Repeat(t * 6f * 2f, 1f) < 0.5f ? 0.45f : 0.9f;
             PlaceGhost(ghostPos, alpha, ghostScale * 1.05f, "loop", ghostRight);
 
             if (v.sqrMagnitude > 0.0001f)
@@ -1284,7 +1284,7 @@ namespace MiraVia.Abilities.Possession
             SlimeController slime = MiraVia.Shared.PlayerKill.SlimeOf(victim);
             SpriteRenderer ren = slime != null ? slimeRenRef(slime) : null;
             bool visible = ren != null && ren.gameObject.activeInHierarchy;
-            float sc = Mathf.Clamp01((float)c.Escape / (float)PossessionTuning.EscapeHold);
+            float escape = Mathf.Clamp01((float)c.Escape / (float)PossessionTuning.EscapeHold);
             Vector2 vc = (Vector2)victim.Position;
             float vs = Mathf.Max(0.3f, (float)victim.Scale);
             Color tc = Color.Lerp(body, Color.white, 0.35f);
@@ -1310,7 +1310,7 @@ namespace MiraVia.Abilities.Possession
                 // The victim's sprite is shaken only when it sits on a child transform, the same
                 // rule as canShape for the caster.
                 if (victimSpriteT != null && slime != null && victimSpriteT != slime.transform)
-                    victimSpriteT.localPosition = victimBasePos + (Vector3)UnityEngine.Random.insideUnitCircle * (0.015f + 0.06f * sc);
+                    victimSpriteT.localPosition = victimBasePos + (Vector3)UnityEngine.Random.insideUnitCircle * (0.015f + 0.06f * escape);
             }
             else if (victimEyes != null) victimEyes.color = Color.clear;
 
@@ -1330,9 +1330,9 @@ namespace MiraVia.Abilities.Possession
             }
 
             // Hayalet başın üstünde asılıyor, salınıyor
-            Vector2 ghostAt = vc + Vector2.up * (2.4f + 1.6f * sc) * vs + new Vector2(Mathf.Sin(t * 1.7f) * 0.2f, 0f);
+            Vector2 ghostAt = vc + Vector2.up * (2.4f + 1.6f * escape) * vs + new Vector2(Mathf.Sin(t * 1.7f) * 0.2f, 0f);
             ghostPos = ghostAt;
-            PlaceGhost(ghostAt, 0.7f + 0.25f * sc, ghostScale * vs * 0.85f, "castSpell", vc.x >= ghostAt.x);
+            PlaceGhost(ghostAt, 0.7f + 0.25f * escape, ghostScale * vs * 0.85f, "castSpell", vc.x >= ghostAt.x);
 
             // Üç ip, hayaletten hedefe
             for (int i = 0; i < strings.Length; i++)
@@ -1350,13 +1350,13 @@ namespace MiraVia.Abilities.Possession
                     float e = s / 7f;
                     // The strings sag less as the escape meter fills, going from 0.25 to 0.05 of
                     // bow.
-                    float bow = Mathf.Sin(e * Mathf.PI) * (0.25f - 0.2f * sc) * Mathf.Sin(t * 3f + i);
+                    float bow = Mathf.Sin(e * Mathf.PI) * (0.25f - 0.2f * escape) * Mathf.Sin(t * 3f + i);
                     l.SetPosition(s, Vector2.Lerp(a, b, e) + Vector2.right * bow);
                 }
-                l.widthMultiplier = 0.075f * (1f - 0.4f * sc) * vs;
-                float alpha = 0.75f + 0.2f * sc;
+                l.widthMultiplier = 0.075f * (1f - 0.4f * escape) * vs;
+                float alpha = 0.75f + 0.2f * escape;
                 // Kaçmaya giriştikçe titriyor
-                if (sc > 0.6f && UnityEngine.Random.Range(0f, 1f) < 0.25f) alpha *= 0.3f;
+                if (escape > 0.6f && UnityEngine.Random.Range(0f, 1f) < 0.25f) alpha *= 0.3f;
                 l.startColor = new Color(tc.r, tc.g, tc.b, alpha);
                 l.endColor = new Color(1f, 1f, 1f, alpha * 0.8f);
             }
@@ -1383,9 +1383,9 @@ namespace MiraVia.Abilities.Possession
             Player me = PlayerHandler.Get().GetPlayer(c.PlayerId);
             // The caster sees veins on screen, and the victim sees the haunted overlay. Other
             // players see neither.
-            if (me != null && me.IsLocalPlayer) PossessionScreen.Veins(0.75f + 0.25f * sc);
-            else if (victim.IsLocalPlayer) PossessionScreen.Haunted(0.8f - 0.3f * sc, body);
-            if (strain != null) PossessionSounds.SetVolume(strain, sc * 0.5f);
+            if (me != null && me.IsLocalPlayer) PossessionScreen.Veins(0.75f + 0.25f * escape);
+            else if (victim.IsLocalPlayer) PossessionScreen.Haunted(0.8f - 0.3f * escape, body);
+            if (strain != null) PossessionSounds.SetVolume(strain, escape * 0.5f);
             if (UnityEngine.Random.Range(0f, 1f) < dt * 0.6f) PossessionSounds.Whisper(0.2f);
         }
 
@@ -1394,12 +1394,12 @@ namespace MiraVia.Abilities.Possession
             HideControl();
             SetGhostLayer(fx, 20);
             float p = Mathf.Clamp01(phaseT / (float)PossessionTuning.ReturnTime);
-            Vector2 body = BodyCenter();
-            Vector2 mid = (ghostFrom + body) * 0.5f + Vector2.up * 3f;
-            // Smoothstep: the ghost eases out of its start and into the body.
+            Vector2 bodyCenter = BodyCenter();
+            Vector2 mid = (ghostFrom + bodyCenter) * 0.5f + Vector2.up * 3f;
+            // Smoothstep: the ghost eases out of its start and into the bodyCenter.
             float q = p * p * (3f - 2f * p);
-            ghostPos = Vector2.Lerp(Vector2.Lerp(ghostFrom, mid, q), Vector2.Lerp(mid, body, q), q);
-            PlaceGhost(ghostPos, 0.8f * (1f - p * 0.5f), ghostScale * Mathf.Lerp(0.9f, 0.6f, p), "loop", body.x >= ghostFrom.x);
+            ghostPos = Vector2.Lerp(Vector2.Lerp(ghostFrom, mid, q), Vector2.Lerp(mid, bodyCenter, q), q);
+            PlaceGhost(ghostPos, 0.8f * (1f - p * 0.5f), ghostScale * Mathf.Lerp(0.9f, 0.6f, p), "loop", bodyCenter.x >= ghostFrom.x);
         }
 
         private void HideCharge()
@@ -1447,9 +1447,9 @@ namespace MiraVia.Abilities.Possession
             // The body's sprite goes back to the game only at that point.
             if (e >= 0.4f)
             {
-                bool cast = standUp >= 0f && standUp < 0.35f;
-                bool cast2 = castPose >= 0f && castPose < 0.45f;
-                if (!cast && !cast2)
+                bool standingUp = standUp >= 0f && standUp < 0.35f;
+                bool casting = castPose >= 0f && castPose < 0.45f;
+                if (!standingUp && !casting)
                 {
                     Unpose();
                     Destroy(gameObject);
