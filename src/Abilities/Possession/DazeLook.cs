@@ -14,7 +14,7 @@ internal sealed class DazeLook : MonoBehaviour
     private static readonly AccessTools.FieldRef<SlimeController, SpriteRenderer> slimeRenRef =
         AccessTools.FieldRefAccess<SlimeController, SpriteRenderer>("spriteRen");
 
-    private PossessionManager.Daze d;
+    private PossessionManager.Daze daze;
     private readonly SpriteRenderer[] stars = new SpriteRenderer[4];
     private SpriteRenderer swirl;
     private AudioSource loop;
@@ -30,7 +30,7 @@ internal sealed class DazeLook : MonoBehaviour
     {
         GameObject go = new GameObject("MitarelMod_Daze");
         DazeLook l = go.AddComponent<DazeLook>();
-        l.d = daze;
+        l.daze = daze;
         l.fx = SortingLayer.NameToID("effect");
         for (int i = 0; i < l.stars.Length; i++)
             l.stars[i] = l.Make("Star" + i, PossessionArt.Star, 20);
@@ -84,10 +84,10 @@ internal sealed class DazeLook : MonoBehaviour
         {
             // Full strength while the daze lasts, then fading as Recover counts up to RecoverTotal;
             // the 0.01 floor keeps a zero RecoverTotal from dividing by zero.
-            life = d.Remaining > Fix.Zero ? 1f : 1f - Mathf.Clamp01((float)d.Recover /
-                Mathf.Max(0.01f, (float)d.RecoverTotal));
+            life = daze.Remaining > Fix.Zero ? 1f : 1f - Mathf.Clamp01((float)daze.Recover /
+                Mathf.Max(0.01f, (float)daze.RecoverTotal));
         }
-        Player p = PlayerHandler.Get()?.GetPlayer(d.PlayerId);
+        Player p = PlayerHandler.Get()?.GetPlayer(daze.PlayerId);
         if (p == null) return;
         float s = (float)p.Scale;
         Vector2 head = (Vector2)p.Position + Vector2.up * 1.05f * s;
@@ -116,7 +116,7 @@ internal sealed class DazeLook : MonoBehaviour
         // a slow rock of the body sprite
         SlimeController sc = global::MiraVia.Shared.PlayerKill.SlimeOf(p);
         SpriteRenderer r = sc != null ? slimeRenRef(sc) : null;
-        bool rest = d.Caster && t < 0.45f;   // the caster holds still for a moment
+        bool rest = daze.Caster && t < 0.45f;   // the caster holds still for a moment
         // Only a sprite on its own child transform is rocked, never the slime root, which would
         // turn the body.
         if (r != null && r.transform != sc.transform && end < 0f && !rest)

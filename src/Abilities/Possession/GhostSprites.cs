@@ -139,27 +139,27 @@ namespace MiraVia.Abilities.Possession
                             float gf = c.g / 255f;
                             float bf = c.b / 255f;
                             
-                            Color val;
+                            Color ghostPixel;
                             if (gf > rf + 0.15f && gf > bf + 0.15f)
                             {
                                 // Yesil govde bolgesi -> govde renginin tonlari
-                                val = Color.Lerp(shadowTint, tint, Mathf.Clamp01(gf / 0.88f));
+                                ghostPixel = Color.Lerp(shadowTint, tint, Mathf.Clamp01(gf / 0.88f));
                             }
                             else if (rf > gf + 0.2f)
                             {
                                 // Kirmizi agirlikli bolgeler -> koyu golge
-                                val = Color.Lerp(Color.black, body * 0.35f, 0.5f);
+                                ghostPixel = Color.Lerp(Color.black, body * 0.35f, 0.5f);
                             }
                             else
                             {
                                 // Diger pikseller parlakliklarina gore acilir
-                                val = Color.Lerp(whiteTint, Color.white, (rf + gf + bf) / 3f);
+                                ghostPixel = Color.Lerp(whiteTint, Color.white, (rf + gf + bf) / 3f);
                             }
                             
                             // The source alpha is kept, so the ghost's outline matches the
                             // original.
-                            val.a = c.a / 255f;
-                            px[y * r.width + x] = val;
+                            ghostPixel.a = c.a / 255f;
+                            px[y * r.width + x] = ghostPixel;
                         }
                     }
                     result = Make(px, r.width, r.height, pivot, s.pixelsPerUnit);
@@ -234,10 +234,10 @@ namespace MiraVia.Abilities.Possession
                 {
                     var src = Read(s.texture);
                     int iw = s.texture.width;
-                    int iwh = r.width, iher = r.height;
-                    var kind = new byte[iwh * iher]; // 0 yok, 1 beyaz (goz), 2 koyu, 3 diger
-                    for (int y = 0; y < iher; y++)
-                    for (int x = 0; x < iwh; x++)
+                    int w = r.width, h = r.height;
+                    var kind = new byte[w * h]; // 0 yok, 1 beyaz (goz), 2 koyu, 3 diger
+                    for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
                     {
                         var c = src[(r.y + y) * iw + (r.x + x)];
                         int mn = Mathf.Min(c.r, Mathf.Min(c.g, c.b));
@@ -245,33 +245,33 @@ namespace MiraVia.Abilities.Possession
                         // A pixel is white when its alpha is at least 100, its darkest channel is
                         // above 150 and the channels differ by less than 50; it is dark when its
                         // brightest channel is below 80.
-                        kind[y * iwh + x] = c.a < 100 ? (byte)0
+                        kind[y * w + x] = c.a < 100 ? (byte)0
                             : (mn > 150 && mx - mn < 50) ? (byte)1 : (mx < 80 ? (byte)2 : (byte)3);
                     }
                     // Beyaz pikseller gozun parcasidir.
-                    var eye = new bool[iwh * iher];
+                    var eye = new bool[w * h];
                     for (int i = 0; i < eye.Length; i++)
                         eye[i] = kind[i] == 1;
                     // Sagi ve solu ile yukarisi ya da asagisi beyaza ulasan
                     // koyu pikseller de (goz bebegi gibi) goze katilir.
-                    for (int y = 0; y < iher; y++)
-                    for (int x = 0; x < iwh; x++)
+                    for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
                     {
-                        if (kind[y * iwh + x] != 2)
+                        if (kind[y * w + x] != 2)
                             continue;
-                        bool left = Hits(kind, iwh, iher, x, y, -1, 0, 18);
-                        bool right = Hits(kind, iwh, iher, x, y, 1, 0, 18);
-                        bool up = Hits(kind, iwh, iher, x, y, 0, 1, 18);
-                        bool down = Hits(kind, iwh, iher, x, y, 0, -1, 18);
+                        bool left = Hits(kind, w, h, x, y, -1, 0, 18);
+                        bool right = Hits(kind, w, h, x, y, 1, 0, 18);
+                        bool up = Hits(kind, w, h, x, y, 0, 1, 18);
+                        bool down = Hits(kind, w, h, x, y, 0, -1, 18);
                         if (left && right && (up || down))
-                            eye[y * iwh + x] = true;
+                            eye[y * w + x] = true;
                     }
-                    var px = new Color32[iwh * iher];
+                    var px = new Color32[w * h];
                     bool any = false;
-                    for (int y = 0; y < iher; y++)
-                    for (int x = 0; x < iwh; x++)
+                    for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
                     {
-                        int i = y * iwh + x;
+                        int i = y * w + x;
                         if (!eye[i])
                         {
                             px[i] = new Color32(0, 0, 0, 0);
@@ -286,15 +286,15 @@ namespace MiraVia.Abilities.Possession
                         }
                         // Edge is between 1 and 7; veins fade out as it drops, and the pinker fill
                         // only shows within 3 pixels of the edge.
-                        int edge = EdgeDistance(eye, iwh, iher, x, y, 7);
+                        int edge = EdgeDistance(eye, w, h, x, y, 7);
                         // Damarlar sinus desenleriyle gozun icine cizilir
                         // ve goz kenarina yaklastikca solar.
-                        float horizontal = Mathf.Max(
+                        float veinPattern = Mathf.Max(
                             1 - Mathf.Abs(Mathf.Sin(x * 0.55f + Mathf.Sin(y * 0.4f) * 3f)) / 0.16f,
                             1 - Mathf.Abs(Mathf.Sin(y * 0.7f - x * 0.25f + 1.3f)) / 0.1f);
                         // For example, edge 7 gives full vein strength and edge 2 or less gives
                         // none.
-                        float vein = Mathf.Clamp01(horizontal) * Mathf.Clamp01((edge - 2) / 5f);
+                        float vein = Mathf.Clamp01(veinPattern) * Mathf.Clamp01((edge - 2) / 5f);
                         Color fill = Color.Lerp(new Color(1f, 0.97f, 0.97f, 1f), new Color(1f, 0.82f, 0.82f, 1f), Mathf.Clamp01((4 - edge) / 4f));
                         fill = Color.Lerp(fill, new Color(0.85f, 0.05f, 0.08f, 1f), vein);
                         px[i] = fill;
@@ -302,7 +302,7 @@ namespace MiraVia.Abilities.Possession
                     // Sprites with no detected eye pixels give a null result, which is cached like
                     // any other.
                     if (any)
-                        result = Make(px, iwh, iher, pivot, s.pixelsPerUnit);
+                        result = Make(px, w, h, pivot, s.pixelsPerUnit);
                 }
             }
             catch (Exception e)

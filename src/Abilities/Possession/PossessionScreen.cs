@@ -216,11 +216,11 @@ namespace MiraVia.Abilities.Possession
                     // Gri kare, yakalama anindaki kamera konumuna sabitlenir: parent'tan
                     // ayrilip kameranin o anki yerine ve gorus yuksekligine gore olceklenir.
                     float viewH = cam.orthographic ? cam.orthographicSize * 2 : 30f;
-                    var ccp = cam.transform.position;
+                    var camPos = cam.transform.position;
                     // Detached so it stays at the captured spot while the host follows the camera
                     // each frame. OnDestroy cleans it up because it is no longer a child.
                     gray.transform.SetParent(null, true);
-                    gray.transform.position = new Vector3(ccp.x, ccp.y, 0f);
+                    gray.transform.position = new Vector3(camPos.x, camPos.y, 0f);
                     gray.transform.localScale = new Vector3(viewH, viewH, 1f);
                 }
             }
@@ -330,18 +330,18 @@ namespace MiraVia.Abilities.Possession
             for (int h = 0; h < hands.Length; h++)
             {
                 // The phase offset of 1.7 per hand keeps the hands from moving in sync.
-                float e = 0.5f + 0.5f * Mathf.Sin(t * 1.3f + h * 1.7f); // 0..1, akici
+                float reach = 0.5f + 0.5f * Mathf.Sin(t * 1.3f + h * 1.7f); // 0..1, akici
                 float side = h % 2 == 0 ? -1f : 1f;
                 // Hands 0 and 1 rise from the bottom edge. Hands 2 and 3 reach in from the sides.
                 // Even indices are on the left, odd on the right.
-                bool horiz = h < 2;
+                bool fromBottom = h < 2;
                 var hd = hands[h];
-                hd.transform.localPosition = horiz
-                    ? new Vector3(side * viewW * 0.3f, -viewH * 0.5f + viewH * 0.06f * e, 0f) // alt kenardan yukari
-                    : new Vector3(side * (viewW * 0.5f - viewW * 0.05f * e), -viewH * 0.15f + h * viewH * 0.05f, 0f); // sol/sag kenardan iceri
-                hd.transform.localRotation = Quaternion.Euler(0f, 0f, horiz ? side * -12f : side * 80f);
+                hd.transform.localPosition = fromBottom
+                    ? new Vector3(side * viewW * 0.3f, -viewH * 0.5f + viewH * 0.06f * reach, 0f) // alt kenardan yukari
+                    : new Vector3(side * (viewW * 0.5f - viewW * 0.05f * reach), -viewH * 0.15f + h * viewH * 0.05f, 0f); // sol/sag kenardan iceri
+                hd.transform.localRotation = Quaternion.Euler(0f, 0f, fromBottom ? side * -12f : side * 80f);
                 hd.transform.localScale = new Vector3(handScale, handScale, 1f);
-                hd.color = new Color(0.8f, 0.7f, 1f, ghostAlpha * 0.35f * (0.6f + 0.4f * e)); // geri cekilince daha soluk, uzaninca daha belirgin
+                hd.color = new Color(0.8f, 0.7f, 1f, ghostAlpha * 0.35f * (0.6f + 0.4f * reach)); // geri cekilince daha soluk, uzaninca daha belirgin
             }
         }
 

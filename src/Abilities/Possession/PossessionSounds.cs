@@ -68,7 +68,7 @@ namespace MiraVia.Abilities.Possession
             {
                 // Each lambda captures its own filter pair. Sharing one pair across voices would
                 // carry filter state from one clip into the next.
-                Low w = new Low(), hp = new Low();
+                Low w = new Low(), topCut = new Low();
                 // Window rate per voice: 7, 9 and 11. The abs-sine window below peaks twice per
                 // sine period, so these give 7, 9 and 11 syllable bursts per second.
                 float syll = 7f + v * 2f;
@@ -76,8 +76,8 @@ namespace MiraVia.Abilities.Possession
                 {
                     // Subtracting the low-passed noise leaves the high band. The second filter
                     // then trims the very top, giving band-passed breath.
-                    float sssFree = n - w.Run(n, 0.35f);
-                    float band = hp.Run(sssFree, 0.5f);
+                    float hiss = n - w.Run(n, 0.35f);
+                    float band = topCut.Run(hiss, 0.5f);
                     float win = Mathf.Pow(Mathf.Abs(Mathf.Sin(Tau * syll * 0.5f * t)), 3f) * Mathf.Sin(Mathf.PI * k);
                     return band * win * 1.8f;
                 });

@@ -28,7 +28,7 @@ namespace MiraVia.Abilities.Possession
             /// </summary>
             public Fix BaseArea;
             public Fix Age;
-            public Fix Width;
+            public Fix HalfWidth;
             public Fix Height;
             public Vec2 Foot;
             public Vec2 Normal;
@@ -95,22 +95,22 @@ namespace MiraVia.Abilities.Possession
 
         private static void Position(Ward ward)
         {
-            var area = Fix.Sqrt(Area(ward.Ground) / ward.BaseArea);
+            var scale = Fix.Sqrt(Area(ward.Ground) / ward.BaseArea);
             // Height grows from nothing to full over 0.4 seconds of ward age; at 0.2 seconds it is
             // half.
             var grow = Fix.Clamp01(ward.Age / (Fix)0.4);
-            ward.Width = PossessionTuning.WardHalfWidth * area;
+            ward.HalfWidth = PossessionTuning.WardHalfWidth * scale;
             // Height never drops below 0.08, so a fresh ward still has a usable shape.
-            ward.Height = Fix.Max((Fix)0.08, PossessionTuning.WardHeight * area * grow);
+            ward.Height = Fix.Max((Fix)0.08, PossessionTuning.WardHeight * scale * grow);
 
             // Follows the platform and scales with it.
             ward.Foot = ward.Ground.PositionFromLocalPlayerPos(ward.Local, Fix.Zero);
             ward.Normal = ward.Ground.currentNormal(ward.Foot);
             // Lifts the body so its base sits just above the surface, by half its height plus a
             // small gap that scales with the platform.
-            ward.Body.body.position = ward.Foot + ward.Normal * (ward.Height * (Fix)0.5 + (Fix)0.03 * area);
+            ward.Body.body.position = ward.Foot + ward.Normal * (ward.Height * (Fix)0.5 + (Fix)0.03 * scale);
             ward.Body.body.up = ward.Normal;
-            SetShape(ward.Body.hitbox, ward.Width, ward.Height * (Fix)0.5, (Fix)0.14 * area);
+            SetShape(ward.Body.hitbox, ward.HalfWidth, ward.Height * (Fix)0.5, (Fix)0.14 * scale);
             PhysicsUtil.Pin(ward.Body.hitbox);
             ward.Body.Hold();
         }

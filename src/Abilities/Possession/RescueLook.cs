@@ -24,8 +24,8 @@ namespace MiraVia.Abilities.Possession
             PossessionScreen.Notify(Message, 3.5f);
             PossessionSounds.Rescue();
 
-            var pp = PlayerHandler.Get()?.GetPlayer(playerId);
-            if (pp == null)
+            var player = PlayerHandler.Get()?.GetPlayer(playerId);
+            if (player == null)
             {
                 return;
             }
@@ -39,7 +39,7 @@ namespace MiraVia.Abilities.Possession
                     // total is reset too, so the pop-in measured from total minus left starts
                     // over.
                     existing.left = existing.total = seconds;
-                    existing.Arrive((Vector2)pp.Position, (float)pp.Scale);
+                    existing.Arrive((Vector2)player.Position, (float)player.Scale);
                     return;
                 }
             }
@@ -51,7 +51,7 @@ namespace MiraVia.Abilities.Possession
             var layer = SortingLayer.NameToID("effect");
             l.glow = l.Make(IceArt.Glow, layer, 24);
             l.bubble = l.Make(PossessionArt.Bubble, layer, 25);
-            l.Arrive((Vector2)pp.Position, (float)pp.Scale);
+            l.Arrive((Vector2)player.Position, (float)player.Scale);
         }
 
         private SpriteRenderer Make(Sprite sprite, int layer, int order)
@@ -111,8 +111,8 @@ namespace MiraVia.Abilities.Possession
             // Size is floored at 0.3 so a shrunk player still gets a visible bubble.
             var size = Mathf.Max(0.3f, (float)player.Scale);
             // Pops in, holds with a gentle pulse, then flickers and fades out.
-            var g = Mathf.Clamp01((total - left) / 0.2f);
-            var hold = 3.2f * size * (0.6f + 0.4f * g) * (1f + 0.04f * Mathf.Sin(t * 6f));
+            var popIn = Mathf.Clamp01((total - left) / 0.2f);
+            var width = 3.2f * size * (0.6f + 0.4f * popIn) * (1f + 0.04f * Mathf.Sin(t * 6f));
             // Past zero, alpha falls linearly: at left = -0.15 it is 0.5.
             var alpha = left > 0f ? 1f : 1f + left / 0.3f;
             // In the last 0.7 seconds it dims to 35% for 40% of each eighth of a second, giving
@@ -124,11 +124,11 @@ namespace MiraVia.Abilities.Possession
 
             bubble.transform.position = center;
             bubble.transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Sin(t * 1.5f) * 6f);
-            // Dividing by the sprite's width makes the bubble's world width equal hold.
-            bubble.transform.localScale = Vector3.one * hold / PossessionArt.Bubble.bounds.size.x;
+            // Dividing by the sprite's width makes the bubble's world width equal to width.
+            bubble.transform.localScale = Vector3.one * width / PossessionArt.Bubble.bounds.size.x;
             bubble.color = new Color(0.8f, 0.92f, 1f, 0.85f * alpha);
             glow.transform.position = center;
-            glow.transform.localScale = Vector3.one * hold * 1.4f / IceArt.Glow.bounds.size.x;
+            glow.transform.localScale = Vector3.one * width * 1.4f / IceArt.Glow.bounds.size.x;
             glow.color = new Color(0.55f, 0.75f, 1f, 0.3f * alpha);
         }
     }

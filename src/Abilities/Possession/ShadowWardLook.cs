@@ -31,7 +31,7 @@ namespace MiraVia.Abilities.Possession
         {
             // Keeps the last pose when the body is gone; ward itself must be non-null.
             if (ward.Body == null || ward.Body.IsDestroyed) return;
-            float width = (float)ward.Width * 2; // render beyond the hitbox
+            float width = (float)ward.HalfWidth * 2; // render beyond the hitbox
             float height = (float)ward.Height;
             transform.position = (Vector2)ward.Body.body.position;
             transform.rotation = Quaternion.Euler(0, 0,
