@@ -51,9 +51,9 @@ namespace MiraVia.Abilities.Possession
 
         /// <summary>
         /// Converts a wanted world width into a scale for the Glow sprite. If Glow is 2 units wide,
-        /// G(4) gives 2.
+        /// GlowScale(4) gives 2.
         /// </summary>
-        private static float G(float worldSize)
+        private static float GlowScale(float worldSize)
         {
             return worldSize / IceArt.Glow.bounds.size.x;
         }
@@ -96,22 +96,22 @@ namespace MiraVia.Abilities.Possession
 
             foreach (ShadowClones.Clone c in made)
             {
-                Vector2 e = (Vector2)c.Player.Position;
+                Vector2 clonePos = (Vector2)c.Player.Position;
                 for (int k = 0; k < 10; k++)
                 {
                     // f runs from 0 to 1 across the 10 wisps laid from the cast point to the
                     // clone. Wisps nearer the clone live up to 0.8 s, against 0.5 s at the cast
                     // point.
                     float f = k / 9f;
-                    Debris wisp = Debris.Spawn(IceArt.Glow, Vector2.Lerp(at, e, f),
-                        G(Random.Range(1.2f, 1.9f)), new Color(Smoke.r, Smoke.g, Smoke.b, 0.75f), fx, 29);
-                    wisp.Velocity = (e - at).normalized * Random.Range(2f, 5f) + Vector2.up * Random.Range(0.5f, 1.5f);
+                    Debris wisp = Debris.Spawn(IceArt.Glow, Vector2.Lerp(at, clonePos, f),
+                        GlowScale(Random.Range(1.2f, 1.9f)), new Color(Smoke.r, Smoke.g, Smoke.b, 0.75f), fx, 29);
+                    wisp.Velocity = (clonePos - at).normalized * Random.Range(2f, 5f) + Vector2.up * Random.Range(0.5f, 1.5f);
                     wisp.Growth = 0.5f;
                     wisp.MaxLife = 0.5f + 0.3f * f;
                     wisp.FadeStart = 0.3f;
                 }
 
-                Burst(e, 3.5f);
+                Burst(clonePos, 3.5f);
             }
 
             PossessionSounds.CloneSpawn();
@@ -156,7 +156,7 @@ namespace MiraVia.Abilities.Possession
             {
                 float a = i * Mathf.PI * 2f / 16f;
                 Vector2 p = at + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * 2.2f;
-                Debris wisp = Debris.Spawn(IceArt.Glow, p, G(Random.Range(0.8f, 1.3f)),
+                Debris wisp = Debris.Spawn(IceArt.Glow, p, GlowScale(Random.Range(0.8f, 1.3f)),
                     new Color(Smoke.r, Smoke.g, Smoke.b, 0.75f), look.fx, 30);
                 // Each wisp is aimed at the centre at 4× its 2.2 offset (8.8 units/s), so it
                 // covers the distance in 0.25 s, inside its 0.3 s life.
@@ -198,13 +198,13 @@ namespace MiraVia.Abilities.Possession
         private static void Burst(Vector2 at, float size)
         {
             int fx = Get().fx;
-            Debris bloom = Debris.Spawn(IceArt.Glow, at, G(size), new Color(Violet.r, Violet.g, Violet.b, 0.9f), fx, 34);
+            Debris bloom = Debris.Spawn(IceArt.Glow, at, GlowScale(size), new Color(Violet.r, Violet.g, Violet.b, 0.9f), fx, 34);
             bloom.Growth = 1.5f;
             bloom.MaxLife = 0.25f;
             for (int i = 0; i < 14; i++)
             {
                 Debris puff = Debris.Spawn(IceArt.Glow, at + Random.insideUnitCircle * 0.4f,
-                    G(Random.Range(1f, 1.8f)), new Color(Smoke.r, Smoke.g, Smoke.b, 0.8f), fx, 31);
+                    GlowScale(Random.Range(1f, 1.8f)), new Color(Smoke.r, Smoke.g, Smoke.b, 0.8f), fx, 31);
                 puff.Velocity = Random.insideUnitCircle.normalized * Random.Range(3f, 7f);
                 puff.Drag = 3f;
                 puff.Growth = 0.6f;
@@ -304,11 +304,11 @@ namespace MiraVia.Abilities.Possession
             float fade = (float)c.Life < 2f && Mathf.Repeat(t * 10f, 1f) < 0.5f ? 0.45f : 1f;
             float pulse = 0.85f + 0.15f * Mathf.PerlinNoise(t * 6f, c.Id);
             v.Aura.transform.position = pos;
-            v.Aura.transform.localScale = Vector3.one * G(4.2f * scale * pulse);
+            v.Aura.transform.localScale = Vector3.one * GlowScale(4.2f * scale * pulse);
             v.Aura.color = new Color(Violet.r, Violet.g, Violet.b, 0.4f * fade);
 
             v.Core.transform.position = pos;
-            v.Core.transform.localScale = Vector3.one * G(2.6f * scale);
+            v.Core.transform.localScale = Vector3.one * GlowScale(2.6f * scale);
             v.Core.color = new Color(Smoke.r, Smoke.g, Smoke.b, 0.55f * fade);
 
             v.Crown.transform.position = pos + Vector2.up * 1.4f * scale;
@@ -343,7 +343,7 @@ namespace MiraVia.Abilities.Possession
                 v.Eyes.color = new Color(Eye.r, Eye.g, Eye.b, fade);
 
                 v.EyeGlow.transform.position = pos + Vector2.up * 0.3f * scale;
-                v.EyeGlow.transform.localScale = Vector3.one * G(1.6f * scale);
+                v.EyeGlow.transform.localScale = Vector3.one * GlowScale(1.6f * scale);
                 v.EyeGlow.color = new Color(Eye.r, Eye.g, Eye.b, 0.3f * fade * (0.8f + 0.2f * Mathf.Sin(t * 9f + c.Id)));
             }
             else
@@ -362,7 +362,7 @@ namespace MiraVia.Abilities.Possession
             if (Random.Range(0f, 1f) < dt * 14f)
             {
                 Debris wisp = Debris.Spawn(IceArt.Glow, pos + Random.insideUnitCircle * 0.6f * scale,
-                    G(Random.Range(0.7f, 1.2f) * scale), new Color(Smoke.r, Smoke.g, Smoke.b, 0.6f * fade), fx, 2);
+                    GlowScale(Random.Range(0.7f, 1.2f) * scale), new Color(Smoke.r, Smoke.g, Smoke.b, 0.6f * fade), fx, 2);
                 wisp.Velocity = Vector2.up * Random.Range(1f, 2.2f) + Random.insideUnitCircle * 0.4f;
                 wisp.Growth = 0.6f;
                 wisp.MaxLife = Random.Range(0.5f, 0.8f);
@@ -375,7 +375,7 @@ namespace MiraVia.Abilities.Possession
             if (move.sqrMagnitude > 0.0004f && Random.Range(0f, 1f) < dt * 30f)
             {
                 Debris streak = Debris.Spawn(IceArt.Glow, pos - move.normalized * 0.4f,
-                    G(Random.Range(0.9f, 1.4f) * scale), new Color(0.25f, 0.05f, 0.4f, 0.45f * fade), fx, 2);
+                    GlowScale(Random.Range(0.9f, 1.4f) * scale), new Color(0.25f, 0.05f, 0.4f, 0.45f * fade), fx, 2);
                 streak.Growth = -1f;
                 streak.MaxLife = 0.35f;
             }

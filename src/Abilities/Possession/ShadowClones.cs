@@ -18,7 +18,7 @@ namespace MiraVia.Abilities.Possession
         internal static int DebugRemoved, DebugBlockedAllyKills, DebugNoRoom, DebugSightJumps;
         private static readonly Dictionary<int, Route> routes = new Dictionary<int, Route>();
 
-        private static readonly List<StickyRoundedRectangle> platforms = new List<StickyRoundedRectangle>(48);
+        private static readonly List<StickyRoundedRectangle> platforms = new List<StickyRoundedRectangle>(MaxRoutePlatforms);
         private static readonly Fix[] routeCosts = new Fix[MaxRoutePlatforms];
         private static readonly int[] routeFirst = new int[MaxRoutePlatforms];
         private static readonly bool[] routeDone = new bool[MaxRoutePlatforms];
@@ -105,7 +105,7 @@ namespace MiraVia.Abilities.Possession
             bool floorNow = normal.y > (Fix)0.5;
             // Marks the dead end recorded by StartBackOut: same ground, same direction, with a
             // wall just ahead. Remembered for the length of DeadTime.
-            bool eddedPit = grounded && move != 0 && floorNow && route.DeadTime > Fix.Zero && ground == route.DeadGround && move == route.DeadDir &&
+            bool atDeadEnd = grounded && move != 0 && floorNow && route.DeadTime > Fix.Zero && ground == route.DeadGround && move == route.DeadDir &&
                             Hit(det, pos + new Vec2((Fix)move * (radius + (Fix)0.6), Fix.Zero), Vec2.up * (Fix)2.8);
             bool edgeAction = false;
             var next = route.Landing;
@@ -123,10 +123,10 @@ namespace MiraVia.Abilities.Possession
                     c.Goal = to;
                 }
                 else if (!sight || Vec2.SqrMagnitude(target - pos) > (Fix)144 || !GroundAhead(det, pos, move))
-                { move = dir; c.Goal = to; if (CanJump(c, det, pos, to) && (Fix.Abs(to.x - pos.x) < (Fix)8 || !GroundAhead(det, pos, move) || eddedPit)) { jump = true; edgeAction = true; } }
+                { move = dir; c.Goal = to; if (CanJump(c, det, pos, to) && (Fix.Abs(to.x - pos.x) < (Fix)8 || !GroundAhead(det, pos, move) || atDeadEnd)) { jump = true; edgeAction = true; } }
             }
 
-            if (eddedPit && !edgeAction) { move = 0; c.Doing = "cikmazdan uzak duruyor"; }
+            if (atDeadEnd && !edgeAction) { move = 0; c.Doing = "cikmazdan uzak duruyor"; }
 
             c.WantDir = new Vec2(move, Fix.Zero);
             if (grounded && move != 0 && route.BackOut <= Fix.Zero)
@@ -174,8 +174,8 @@ namespace MiraVia.Abilities.Possession
             if (route.BackOut > Fix.Zero)
             {
                 route.BackOut -= dt;
-                bool top = !Hit(det, pos, Vec2.up * (Fix)3.2);
-                route.OpenTime = top && floorNow ? route.OpenTime + dt : Fix.Zero;
+                bool openAbove = !Hit(det, pos, Vec2.up * (Fix)3.2);
+                route.OpenTime = openAbove && floorNow ? route.OpenTime + dt : Fix.Zero;
                 bool safeRetreat = !grounded || !floorNow || GroundAhead(det, pos, route.Retreat);
                 move = safeRetreat ? route.Retreat : 0;
                 c.WantDir = safeRetreat ? route.RetreatVec : Vec2.zero;
@@ -189,7 +189,7 @@ namespace MiraVia.Abilities.Possession
                 if (route.OpenTime > (Fix)0.3 || !safeRetreat || route.BackOut <= Fix.Zero)
                 {
                     route.DeadTime = Fix.Max(route.DeadTime, 8); route.BackOut = Fix.Zero; route.Refresh = Fix.Zero; route.Anchor = pos;
-                    jump = grounded && top; // sağlam bir yer buldu: zıpla ve yeniden rota uydur
+                    jump = grounded && openAbove; // sağlam bir yer buldu: zıpla ve yeniden rota uydur
                 }
             }
         }
@@ -275,11 +275,11 @@ namespace MiraVia.Abilities.Possession
             var cost = routeCosts;
             var first = routeFirst;
             var done = routeDone;
-            var top2 = routePoints;
+            var targetTops = routePoints;
 
             for (int i = 0; i < n; i++)
             {
-                top2[i] = Top(platforms[i], target.x, c.Player.Scale);
+                targetTops[i] = Top(platforms[i], target.x, c.Player.Scale);
                 cost[i] = Fix.MaxValue;
                 first[i] = -1;
                 done[i] = false;
@@ -302,13 +302,13 @@ namespace MiraVia.Abilities.Possession
 
                 // The goal trades path cost (weight 0.35) against how far the platform is from the
                 // target, so a short route to a nearby platform can win.
-                Fix score = cost[u] * (Fix)0.35 + Vec2.Distance(top2[u], target);
+                Fix score = cost[u] * (Fix)0.35 + Vec2.Distance(targetTops[u], target);
                 if (score < goalScore) { goalScore = score; goal = u; }
 
                 for (int v = 0; v < n; v++)
                 {
                     if (done[v] || platforms[v] == current) continue;
-                    Vec2 from = Top(platforms[u], top2[v].x, c.Player.Scale);
+                    Vec2 from = Top(platforms[u], targetTops[v].x, c.Player.Scale);
                     Vec2 to = Top(platforms[v], from.x, c.Player.Scale);
                     if (!CanJump(c, det, from, to)) continue;
 
@@ -506,13 +506,13 @@ namespace MiraVia.Abilities.Possession
 
             var made = new List<Clone>();
             // Two clones: index 0 tries the negative side first, index 1 the positive side.
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < PossessionTuning.Clones; i++)
             {
                 int id = FreeId();
-                // FreeId only counts upward, so this branch is never taken with the shown code.
+                // FreeId only counts upward, so this branch is never taken.
                 if (id < 0) { DebugNoRoom++; break; } // tüm dilimler dolu
                 Fix s = i == 0 ? -Fix.One : Fix.One;
-                Vec2 pos = SafeSpawn(InitDet(), at, side, up, s, player.Scale, made);
+                Vec2 pos = SafeSpawn(GetDet(), at, side, up, s, player.Scale, made);
                 var c = Spawn(gsh, player, id, pos, i);
                 if (c != null) made.Add(c);
             }
@@ -520,7 +520,7 @@ namespace MiraVia.Abilities.Possession
             return made.Count;
         }
 
-        private static DetPhysics InitDet()
+        private static DetPhysics GetDet()
         {
             return DetPhysics.Get();
         }
@@ -879,14 +879,14 @@ namespace MiraVia.Abilities.Possession
                 if (target == null || target.Id != c.Target) { c.TargetPrev = target != null ? target.Position : pos; c.TargetVel = Vec2.zero; c.SightBlocked = Fix.Zero; }
                 c.Target = target != null ? target.Id : -1;
             }
-            var near = handler.GetPlayer(c.Owner);
+            var owner = handler.GetPlayer(c.Owner);
 
             if (target != null)
             {
-                Vec2 tele = target.Position - c.TargetPrev;
+                Vec2 targetDelta = target.Position - c.TargetPrev;
                 c.TargetPrev = target.Position;
                 Fix span = Fix.Max(dt, (Fix)0.001);
-                Vec2 v = tele / span;
+                Vec2 v = targetDelta / span;
                 // Above 80 units per second (6400 squared) the move is treated as a teleport and
                 // not counted as speed.
                 if (Vec2.SqrMagnitude(v) > 6400) v = Vec2.zero; // ışınlanma (Teleport vb.)
@@ -907,9 +907,9 @@ namespace MiraVia.Abilities.Possession
                 // moves normally when only an ally is blocking.
                 move = Approach(c, det, pos, to, dist, grounded, ground, target, Clear(det, pos, target.Position), dt, ref jump);
             }
-            else if (near != null && near.IsAlive)
+            else if (owner != null && owner.IsAlive)
             {
-                var d0 = near.Position - pos;
+                var d0 = owner.Position - pos;
                 if (Fix.Abs(d0.x) > 3) move = d0.x > Fix.Zero ? 1 : -1;
                 if (grounded && move != 0 && !GroundAhead(det, pos, move)) move = 0;
                 c.Doing = "atanin yaninda";
@@ -956,7 +956,7 @@ namespace MiraVia.Abilities.Possession
             // Navigate runs after the dodge, hazard and stuck logic, so it can override move and
             // jump or reset WantDir itself.
             c.WantDir = new Vec2(move, Fix.Zero);
-            c.Goal = target != null ? target.Position : near != null ? near.Position : pos;
+            c.Goal = target != null ? target.Position : owner != null ? owner.Position : pos;
             if (target != null)
                 Navigate(c, det, pos, target.Position, ground, grounded, vel, Clear(det, pos, target.Position), dt, ref move, ref jump);
 
@@ -1231,11 +1231,11 @@ namespace MiraVia.Abilities.Possession
             }
             int dir = 0;
             Fix side = to.x;
-            int want2 = side > Fix.Zero ? 1 : -1;
+            int towardTarget = side > Fix.Zero ? 1 : -1;
             // Walk toward the target until it is within preferred range plus 1 horizontally, and
             // back off when nearer than range minus 2; between these, strafe at random.
-            if (Fix.Abs(side) > want + Fix.One) dir = want2;
-            else if (dist < want - 2) dir = -want2;
+            if (Fix.Abs(side) > want + Fix.One) dir = towardTarget;
+            else if (dist < want - 2) dir = -towardTarget;
             else
             {
                 c.StrafeTime -= GameTime.FixedTimeStep;
@@ -1250,14 +1250,14 @@ namespace MiraVia.Abilities.Possession
 
             if (!grounded)
             {
-                if (Fix.Abs(side) > (Fix)1.2) return want2;
+                if (Fix.Abs(side) > (Fix)1.2) return towardTarget;
                 return 0;
             }
             if (dir != 0 && !GroundAhead(det, pos, dir))
             {
                 // At a ledge, jump only when heading toward the target and the target's platform
                 // is reachable; otherwise stand still.
-                if (dir == want2 && Jumpable(c, pos, target)) { jump = true; c.Doing = "karsiya atliyor"; }
+                if (dir == towardTarget && Jumpable(c, pos, target)) { jump = true; c.Doing = "karsiya atliyor"; }
                 else dir = 0; // uçuruma yürüp ölmek yok
             }
             // A 1 in 4 chance each tick to jump at a target more than 2.2 above and within 7
@@ -1265,7 +1265,7 @@ namespace MiraVia.Abilities.Possession
             if (to.y > (Fix)2.2 && Fix.Abs(side) < (Fix)7 && Next(c) % 4 == 0) jump = true;
 
             if (c.Doing == "-" || !c.Doing.StartsWith("yetenek"))
-                c.Doing = dir == want2 ? "yaklasiyor" : dir == 0 ? "bekliyor" : "geri cekiliyor";
+                c.Doing = dir == towardTarget ? "yaklasiyor" : dir == 0 ? "bekliyor" : "geri cekiliyor";
             return dir;
         }
 
