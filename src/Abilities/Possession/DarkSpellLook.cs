@@ -13,8 +13,8 @@ namespace MiraVia.Abilities.Possession;
 [DefaultExecutionOrder(1000)]
 internal sealed class DarkSpellLook : MonoBehaviour
 {
-    private const float EmissionRate = 0.025f;
-    private const float BurnLife = 0.6f;
+    private const float EmissionInterval = 0.025f;
+    private const float BurnFadeTime = 0.6f;
     private const float FadeTime = 0.5f;
     private const float SpikeSpacing = 0.5f;
     private const float GrowTime = 0.18f;
@@ -64,9 +64,9 @@ internal sealed class DarkSpellLook : MonoBehaviour
     private static int Fx => Get().fx; //burada efektlerin nerde çıkacağını tanımlıyoruz
     /// <summary>
     /// Converts a wanted world size into a scale factor relative to the Glow sprite's width, so
-    /// G(2) makes the glow 2 units wide.
+    /// GlowScale(2) makes the glow 2 units wide.
     /// </summary>
-    private static float G(float worldSize) => worldSize / IceArt.Glow.bounds.size.x; //bu static metod ile objelerin çıkacağı sizeları rahatlıkla boyutlandırabiliyoruz
+    private static float GlowScale(float worldSize) => worldSize / IceArt.Glow.bounds.size.x; //bu static metod ile objelerin çıkacağı sizeları rahatlıkla boyutlandırabiliyoruz
 
     private SpriteRenderer Make(Transform parent, Sprite sprite, int order) //sprite renderer üretimi 
     {
@@ -102,7 +102,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             for (var i = 0; i < 6; i++)
             {
                 var d = Debris.Spawn(IceArt.Glow, origin,
-                    G(Random.Range(0.4f, 0.8f)),
+                    GlowScale(Random.Range(0.4f, 0.8f)),
                     new Color(DarkPurple.r, DarkPurple.g, DarkPurple.b, 0.8f), layer, 30);
                 d.Velocity = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-40f, 40f)) * dir) * Random.Range(4f, 9f);
                 d.Drag = 4f;
@@ -127,7 +127,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             {
                 var dd = Quaternion.Euler(0f, 0f, Random.Range(-35f, 35f)) * dir;
                 var pal = i % 3 == 0 ? Ink : i % 3 == 1 ? DarkPurple : Magenta;
-                var d = Debris.Spawn(IceArt.Glow, origin, G(Random.Range(0.5f, 1.1f)), new Color(pal.r, pal.g, pal.b, 0.85f), layer, 30);
+                var d = Debris.Spawn(IceArt.Glow, origin, GlowScale(Random.Range(0.5f, 1.1f)), new Color(pal.r, pal.g, pal.b, 0.85f), layer, 30);
                 d.Velocity = (Vector2)dd * Random.Range(5f, 14f);
                 d.Drag = 4f;
                 d.Growth = -1.5f;
@@ -162,7 +162,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
         Flash(at, onPlayer ? 4.5f : 3.5f, Magenta);
 
-        var scorch = Debris.Spawn(IceArt.Glow, at, G(2.2f), new Color(0.02f, 0f, 0.04f, 0.95f), layer, 33);
+        var scorch = Debris.Spawn(IceArt.Glow, at, GlowScale(2.2f), new Color(0.02f, 0f, 0.04f, 0.95f), layer, 33);
         scorch.Growth = 2f;
         scorch.MaxLife = 0.25f;
         scorch.FadeStart = 0.2f;
@@ -196,7 +196,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             var dir = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-90f, 90f)) * normal);
             var col = i % 2 == 0 ? Magenta : new Color(1f, 0.85f, 1f);
             var d = Debris.Spawn(IceArt.Sparkle, at, Random.Range(0.25f, 0.5f), col, layer, sortingOrder: 34);
-            d.Velocity = (Vector2)dir * Random.Range(6f, 15f);
+            d.Velocity = dir * Random.Range(6f, 15f);
             d.Gravity = 12f;
             d.Spin = Random.Range(-600f, 600f);
             d.MaxLife = Random.Range(0.4f, 0.8f);
@@ -205,8 +205,8 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
         for (var i = 0; i < 7; i++)
         {
-            var d = Debris.Spawn(IceArt.Glow, (Vector2)at + Random.insideUnitCircle * 0.5f,
-                G(Random.Range(1.2f, 2f)),
+            var d = Debris.Spawn(IceArt.Glow, at + Random.insideUnitCircle * 0.5f,
+                GlowScale(Random.Range(1.2f, 2f)),
                 new Color(0.06f, 0f, 0.1f, 0.6f), layer, sortingOrder: 29);
             d.Velocity = normal * Random.Range(1f, 3f) + Random.insideUnitCircle;
             d.Growth = 0.8f;
@@ -227,7 +227,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         for (var i = 0; i < 10; i++)
         {
             var d = Debris.Spawn(IceArt.Glow, at + new Vector2(Random.Range(-0.4f, 0.4f), 0f),
-                G(Random.Range(0.8f, 1.5f)),
+                GlowScale(Random.Range(0.8f, 1.5f)),
                 new Color(0.85f, 0.82f, 0.95f, 0.55f), layer, 30);
             d.Velocity = new Vector2(Random.Range(-1f, 1f), Random.Range(2f, 4f));
             d.Growth = 0.8f;
@@ -252,7 +252,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         var layer = Fx;
         for (var i = 0; i < 6; i++)
         {
-            var d = Debris.Spawn(IceArt.Glow, at, G(Random.Range(0.6f, 1f)),
+            var d = Debris.Spawn(IceArt.Glow, at, GlowScale(Random.Range(0.6f, 1f)),
                 new Color(DarkPurple.r, DarkPurple.g, DarkPurple.b, 0.7f), layer, 30);
             d.Velocity = Random.insideUnitCircle * 3f;
             d.Growth = 0.5f;
@@ -269,8 +269,8 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
     public static void OnThorns(DarkSpells.ThornField f, bool refreshed)
     {
-        var lv = Get();
-        var layer = lv.fx;
+        var look = Get();
+        var layer = look.fx;
         var c = (Vector2)f.From;
         // With no platform the burst points straight up; the origin is pushed 0.7 units into the
         // surface so the burst rises out of it.
@@ -315,7 +315,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
         // When the same field is recast, its old visual is marked alive again so the refresh does
         // not let it fade out and pop back in.
-        if (refreshed && lv.thorns.TryGetValue(f.Id, out var v))
+        if (refreshed && look.thorns.TryGetValue(f.Id, out var v))
             v.Gone = -1f; //yeniden kurma oldu. eskikalan ölmeden kurmak için
 
         PossessionSounds.Thorns();
@@ -351,7 +351,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
     private static void Flash(Vector2 at, float size, Color c)
     {
-        var d = Debris.Spawn(IceArt.Glow, at, G(size), new Color(c.r, c.g, c.b, 0.9f), Fx, sortingOrder: 35);
+        var d = Debris.Spawn(IceArt.Glow, at, GlowScale(size), new Color(c.r, c.g, c.b, 0.9f), Fx, sortingOrder: 35);
         d.Growth = 1.5f;
         d.MaxLife = 0.25f;
     }
@@ -409,11 +409,11 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
             v.Seen = true;
             var p = (Vector2)b.Pos;
-            var look = (Vector2)(b.Pos - b.LastPos);
+            var moved = (Vector2)(b.Pos - b.LastPos);
             // The heading comes from the movement since the last step; a fireball that has not
             // moved falls back to its stored direction so the rotation never comes from a zero
             // vector.
-            var dir = look.sqrMagnitude > 1e-6f ? look.normalized : (Vector2)b.Dir;
+            var dir = moved.sqrMagnitude > 1e-6f ? moved.normalized : (Vector2)b.Dir;
 
             v.Root.transform.position = p;
             v.Root.transform.rotation = Quaternion.Euler(0f, 0f, Ang(dir));
@@ -421,7 +421,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             var pulse = 0.85f + 0.3f * Mathf.PerlinNoise(t * 14f, b.Id * 3.7f);
             var breathe = 0.9f + 0.1f * Mathf.Sin(t * 25f + b.Id);
 
-            v.Glow.transform.localScale = Vector3.one * G(3.8f * breathe);
+            v.Glow.transform.localScale = Vector3.one * GlowScale(3.8f * breathe);
             v.Glow.color = new Color(Violet.r, Violet.g, Violet.b, 0.6f);
 
             //dış alev
@@ -431,7 +431,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             v.Inner.transform.localScale = new Vector3(3.1f * (1.1f - 0.2f * pulse), 2.9f, 1f);
             v.Inner.color = DarkPurple;
             //çekirdek
-            v.Core.transform.localScale = Vector3.one * G(1.25f * breathe);
+            v.Core.transform.localScale = Vector3.one * GlowScale(1.25f * breathe);
             v.Core.color = Ink;
             v.Core.sprite = DarkMagicEffects.Disk;
             DarkMagicEffects.Size(v.Core, 0.75f * breathe, 0.75f * breathe);
@@ -446,7 +446,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             v.Emission += dt;
             // The trail spawns about 40 times a second no matter the frame rate, and stops
             // entirely while game time is frozen.
-            if (v.Emission < EmissionRate || GameTime.IsTimeStopped()) continue;
+            if (v.Emission < EmissionInterval || GameTime.IsTimeStopped()) continue;
             v.Emission = 0f;
 
             for (var i = 0; i < 2; i++)
@@ -455,8 +455,8 @@ internal sealed class DarkSpellLook : MonoBehaviour
                     ? (Random.Range(0f, 1f) < 0.5f ? Magenta : DarkPurple)
                     : new Color(0.05f, 0f, 0.08f);
                 var d = Debris.Spawn(IceArt.Glow,
-                    (Vector2)p - dir * Random.Range(0.2f, 0.6f) + Random.insideUnitCircle * 0.15f,
-                    G(Random.Range(0.6f, 1.1f)),
+                    p - dir * Random.Range(0.2f, 0.6f) + Random.insideUnitCircle * 0.15f,
+                    GlowScale(Random.Range(0.6f, 1.1f)),
                     new Color(pal.r, pal.g, pal.b, i == 0 ? 0.8f : 0.55f), fx, sortingOrder: 38);
                 d.Velocity = -dir * Random.Range(1f, 3f) + Vector2.up * Random.Range(0.5f, 1.5f);
                 d.Growth = i == 0 ? -2.2f : 0.6f;
@@ -518,9 +518,9 @@ internal sealed class DarkSpellLook : MonoBehaviour
             }
 
             v.Seen = true;
-            // Remaining time is mapped onto 0..1 against BurnLife, so a burn with 0.3 s left draws
-            // at half strength; anything longer than BurnLife is clamped to full.
-            v.Life = Mathf.Clamp01((float)b.Remaining / BurnLife);
+            // Remaining time is mapped onto 0..1 against BurnFadeTime, so a burn with 0.3 s left
+            // draws at half strength; anything longer than BurnFadeTime is clamped to full.
+            v.Life = Mathf.Clamp01((float)b.Remaining / BurnFadeTime);
             v.Root.transform.position = (Vector2)b.Pos;
             v.Root.transform.rotation = Quaternion.Euler(0f, 0f, Ang((Vector2)b.Normal) - 90f);
         }
@@ -563,12 +563,12 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
         //Pool sprite
         v.Scorch.transform.localPosition = new Vector3(0f, -0.05f, 0f);
-        v.Scorch.transform.localScale = new Vector3(G(r * 2.6f), G(0.9f), 1f);
+        v.Scorch.transform.localScale = new Vector3(GlowScale(r * 2.6f), GlowScale(0.9f), 1f);
         v.Scorch.color = new Color(0.1f, 0f, 0.15f, 0.6f * life);
         //glow
         v.Glow.transform.localPosition = new Vector3(0f, 0.7f, 0f);
         v.Glow.transform.localScale =
-            Vector3.one * G(r * 2.6f * (0.9f + 0.1f * Mathf.Sin(t * 9f + v.Seed)));
+            Vector3.one * GlowScale(r * 2.6f * (0.9f + 0.1f * Mathf.Sin(t * 9f + v.Seed)));
         v.Glow.color = new Color(Violet.r, Violet.g, Violet.b, 0.35f * life);
 
         //alevler
@@ -621,7 +621,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         {
             var s = Debris.Spawn(IceArt.Glow,
                 (Vector2)root.position + side * Random.Range(-r * 0.7f, r * 0.7f) + up * 1.2f,
-                G(Random.Range(1f, 1.6f)),
+                GlowScale(Random.Range(1f, 1.6f)),
                 new Color(0.06f, 0f, 0.1f, 0.5f), fx, sortingOrder: 5);
             s.Velocity = up * Random.Range(1.2f, 2.2f);
             s.Growth = 0.7f;
@@ -789,7 +789,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         }
     }
 
-    private void DrawThornField(ThornVis v, float dt, float k)
+    private void DrawThornField(ThornVis v, float dt, float fade)
     {
         v.Age += dt;
 
@@ -802,11 +802,11 @@ internal sealed class DarkSpellLook : MonoBehaviour
             // EaseOutBack overshoots above 1 near the end of the grow so spikes pop past full
             // height and settle; it equals 0 at x = 0 and 1 at x = 1.
             var pop = grow < 1f ? EaseOutBack(grow) : 1f;
-            var len = v.Height[i] * pop * k * (1f + 0.07f * Mathf.Sin(t * 7f + i * 0.9f));
+            var len = v.Height[i] * pop * fade * (1f + 0.07f * Mathf.Sin(t * 7f + i * 0.9f));
 
             //ana diken
             var spike = v.Spikes[i];
-            spike.transform.position = (Vector2)(v.Pos[i] - v.Normal[i] * 0.04f);
+            spike.transform.position = v.Pos[i] - v.Normal[i] * 0.04f;
             spike.transform.rotation = Quaternion.Euler(0f, 0f, Ang(v.Normal[i]) - 90f);
             spike.transform.localScale = new Vector3(len, len, 1f);
             // Spikes that have not started growing are fully hidden instead of drawn at zero size.
@@ -814,7 +814,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
             //dal
             var branch = v.Branches[i];
-            branch.transform.position = (Vector2)(v.Pos[i] + v.Normal[i] * len * 0.25f);
+            branch.transform.position = v.Pos[i] + v.Normal[i] * len * 0.25f;
             branch.transform.rotation =
                 Quaternion.Euler(0f, 0f, Ang(v.Normal[i]) - 90f + (i % 2 == 0 ? 38f : -38f));
             branch.transform.localScale = Vector3.one * len * 0.6f;
@@ -822,9 +822,9 @@ internal sealed class DarkSpellLook : MonoBehaviour
 
             //tepe
             var tip = v.Tips[i];
-            tip.transform.position = (Vector2)(v.Pos[i] + v.Normal[i] * len * 0.9f);
-            tip.transform.localScale = Vector3.one * G(0.6f * len);
-            tip.color = new Color(0.8f, 0.3f, 1f, 0.55f * k * grow);
+            tip.transform.position = v.Pos[i] + v.Normal[i] * len * 0.9f;
+            tip.transform.localScale = Vector3.one * GlowScale(0.6f * len);
+            tip.color = new Color(0.8f, 0.3f, 1f, 0.55f * fade * grow);
 
             var basePos = v.Pos[i] - v.Normal[i] * 0.02f;
             v.Line.SetPosition(i, basePos);
@@ -832,8 +832,8 @@ internal sealed class DarkSpellLook : MonoBehaviour
         }
 
         // The outline glow builds up over the first 0.6 s of the field's age and is scaled by the
-        // fade factor k.
-        var charge = Mathf.Clamp01(v.Age / 0.6f) * k;
+        // fade factor.
+        var charge = Mathf.Clamp01(v.Age / 0.6f) * fade;
         v.Line.widthMultiplier = 0.13f;
         v.Line.startColor = v.Line.endColor =
             new Color(0.75f, 0.3f, 1f, 0.85f * breathe * charge);
@@ -841,7 +841,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
         v.Halo.startColor = v.Halo.endColor =
             new Color(0.4f, 0.05f, 0.7f, 0.22f * breathe * charge);
 
-        if (k <= 0.05f) return;
+        if (fade <= 0.05f) return;
 
         // Diken tabanından yükselen duman
         v.PulseTimer += dt;
@@ -860,7 +860,7 @@ internal sealed class DarkSpellLook : MonoBehaviour
             var i = Random.Range(0, n);
             var d = Debris.Spawn(IceArt.Glow,
                 v.Pos[i] + v.Normal[i] * 0.2f,
-                G(Random.Range(0.7f, 1.2f)),
+                GlowScale(Random.Range(0.7f, 1.2f)),
                 new Color(0.12f, 0.01f, 0.2f, 0.5f), fx, sortingOrder: 5);
             d.Velocity = v.Normal[i] * Random.Range(0.6f, 1.4f) + Vector2.up * 0.5f;
             d.Growth = 0.6f;

@@ -263,12 +263,12 @@ internal static class DarkSpells
                 if (p == null || !p.IsAlive) continue;
                 Vec2 delta = p.Position - b.Pos;
                 Fix h = PossessionTuning.BodyRadius * p.Scale;
-                Fix along2 = Fix.Abs(Vec2.Dot(delta, along));
+                Fix alongDist = Fix.Abs(Vec2.Dot(delta, along));
                 Fix above = Vec2.Dot(delta, b.Normal);
                 // The hit box is a slab around the strip: half-width BurnRadius plus 0.4 of the
                 // body radius along the surface, from one body radius below to 1.6 plus a body
                 // radius above.
-                if (along2 > PossessionTuning.BurnRadius + h * (Fix)0.4 ||
+                if (alongDist > PossessionTuning.BurnRadius + h * (Fix)0.4 ||
                     above < -h || above > (Fix)1.6 + h) continue;
                 if (ShadowClones.SameSide(p.Id, b.Owner)) { DebugOwnerTouches++; continue; }
                 DebugBurnTouches++;

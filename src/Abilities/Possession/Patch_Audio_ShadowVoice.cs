@@ -32,15 +32,15 @@ namespace MiraVia.Abilities.Possession
                 return;
             }
 
-            var digits = name.Length;
-            var prefix = digits;
+            var length = name.Length;
+            var prefix = length;
             // Scans back over trailing digits; a name such as "jump12" splits into "jump" and 12.
             while (prefix > 0 && char.IsDigit(name[prefix - 1]))
             {
                 prefix--;
             }
             // Names without trailing digits, or with too many to fit an int, are left unchanged.
-            if (prefix == digits || !int.TryParse(name.Substring(prefix), out var id))
+            if (prefix == length || !int.TryParse(name.Substring(prefix), out var id))
             {
                 return;
             }

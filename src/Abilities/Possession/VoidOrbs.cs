@@ -95,12 +95,12 @@ namespace MiraVia.Abilities.Possession
                     if (ShadowClones.SameSide(target.Id, o.Owner)) continue;
                     if (FreezeBridge.IsPlayerFrozen(target.Id)) continue;
                     Vec2 delta = o.Position - target.Position;
-                    Fix dist2 = Vec2.Magnitude(delta);
+                    Fix distance = Vec2.Magnitude(delta);
                     // Under 0.15 the pull is skipped, avoiding a division by a near-zero distance
                     // and jitter around the centre.
-                    if (dist2 >= PossessionTuning.OrbPullRadius || dist2 < (Fix)0.15) continue;
+                    if (distance >= PossessionTuning.OrbPullRadius || distance < (Fix)0.15) continue;
 
-                    Vec2 pull = (delta / dist2) * PullStrength(dist2) * step;
+                    Vec2 pull = (delta / distance) * PullStrength(distance) * step;
                     SlimeController sc = PlayerKill.SlimeOf(target);
                     if (sc == null) continue;
                     if (sc.gameObject.activeInHierarchy)
@@ -188,10 +188,10 @@ namespace MiraVia.Abilities.Possession
             if (o.Look != null) o.Look.Explode();
 
             // Every living player of another side within the radius.
-            List<Player> living = new List<Player>(ShadowClones.Combatants());
-            for (int i = 0; i < living.Count; i++)
+            List<Player> combatants = new List<Player>(ShadowClones.Combatants());
+            for (int i = 0; i < combatants.Count; i++)
             {
-                Player target = living[i];
+                Player target = combatants[i];
                 if (target == null || !target.IsAlive) continue;
                 if (ShadowClones.SameSide(target.Id, o.Owner)) continue;
                 // The radius grows by the body radius times the target's scale, so a larger player
