@@ -69,8 +69,8 @@ namespace MiraVia.Shared
         {
             try
             {
-                string p = Path.Combine(Plugin.PluginDir, "sounds", fileName);
-                return File.Exists(p) ? LoadWav(fileName) : null;
+                string path = Path.Combine(Plugin.PluginDir, "sounds", fileName);
+                return File.Exists(path) ? LoadWav(fileName) : null;
             }
             catch { return null; }
         }
@@ -82,26 +82,26 @@ namespace MiraVia.Shared
                 string path = Path.Combine(Plugin.PluginDir, "sounds", fileName);
                 if (!File.Exists(path)) { Plugin.Log.LogWarning("Ses dosyasi yok (yedek ses calinacak): " + path); return null; }
 
-                byte[] b = File.ReadAllBytes(path);
+                byte[] bytes = File.ReadAllBytes(path);
                 // 44 bytes is the smallest canonical RIFF/WAVE header. Anything shorter, or
                 // without the RIFF and WAVE tags, is rejected.
-                if (b.Length < 44 || Encoding.ASCII.GetString(b, 0, 4) != "RIFF" || Encoding.ASCII.GetString(b, 8, 4) != "WAVE")
+                if (bytes.Length < 44 || Encoding.ASCII.GetString(bytes, 0, 4) != "RIFF" || Encoding.ASCII.GetString(bytes, 8, 4) != "WAVE")
                     return null;
 
                 int channels = 1, rate = SampleRate, bits = 16;
                 int pos = 12;
-                while (pos + 8 <= b.Length)
+                while (pos + 8 <= bytes.Length)
                 {
-                    string id = Encoding.ASCII.GetString(b, pos, 4);
-                    int size = BitConverter.ToInt32(b, pos + 4);
-                    int d = pos + 8;
+                    string id = Encoding.ASCII.GetString(bytes, pos, 4);
+                    int size = BitConverter.ToInt32(bytes, pos + 4);
+                    int chunk = pos + 8;
                     if (id == "fmt ")
                     {
                         // Format fields are read at fixed offsets: channels at +2, sample rate at
                         // +4, bits per sample at +14.
-                        channels = BitConverter.ToInt16(b, d + 2);
-                        rate = BitConverter.ToInt32(b, d + 4);
-                        bits = BitConverter.ToInt16(b, d + 14);
+                        channels = BitConverter.ToInt16(bytes, chunk + 2);
+                        rate = BitConverter.ToInt32(bytes, chunk + 4);
+                        bits = BitConverter.ToInt16(bytes, chunk + 14);
                     }
                     else if (id == "data")
                     {
@@ -109,24 +109,24 @@ namespace MiraVia.Shared
                         if (bits != 16) return null;
                         // The count is capped by the bytes actually present, so a truncated file
                         // still loads. For example, 4000 bytes in stereo gives 1000 frames.
-                        int n = Mathf.Min(size, b.Length - d) / (2 * channels);
-                        float[] data = new float[n];
-                        for (int i = 0; i < n; i++)
+                        int frames = Mathf.Min(size, bytes.Length - chunk) / (2 * channels);
+                        float[] data = new float[frames];
+                        for (int i = 0; i < frames; i++)
                         {
                             float s = 0f;
                             for (int c = 0; c < channels; c++)
-                                s += BitConverter.ToInt16(b, d + (i * channels + c) * 2) / 32768f;
+                                s += BitConverter.ToInt16(bytes, chunk + (i * channels + c) * 2) / 32768f;
                             // Channels are averaged into mono, so the clip is created with one
                             // channel.
                             data[i] = s / channels;
                         }
-                        var clip = AudioClip.Create("Mitarel_" + fileName, n, 1, rate, false);
+                        var clip = AudioClip.Create("Mitarel_" + fileName, frames, 1, rate, false);
                         clip.SetData(data, 0);
                         clip.hideFlags = HideFlags.HideAndDontSave;
                         return clip;
                     }
                     // RIFF chunks are padded to an even length, so odd sizes skip one extra byte.
-                    pos = d + size + (size & 1);
+                    pos = chunk + size + (size & 1);
                 }
             }
             catch (Exception e)

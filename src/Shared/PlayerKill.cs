@@ -64,7 +64,7 @@ namespace MiraVia.Shared
             bool Died() => slime == null || slime.IsDestroyed
                 || player.playersAndClonesStillAlive != before || player.ExtraLife != reviveBefore;
 
-            // 1) exit active abilities first
+            // exit active abilities first
             List<AbilityMonoBehaviour> abilities = abilitiesRef(slime);
             if (abilities != null)
             {

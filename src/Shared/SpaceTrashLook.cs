@@ -155,7 +155,7 @@ internal sealed class SpaceTrashLook : MonoBehaviour
         // pixels per unit, so 0.25 units), hence the division by 0.25; dividing by the lossy scale
         // cancels the parent's scale so the tube matches the platform's world size.
         fill.transform.localScale = new Vector3(w * 0.97f / sx, h * 0.9f / 0.25f / sy, 1f);
-        fill.transform.localPosition = transform.InverseTransformPoint((Vector2)platform.rr.position) - Vector3.zero;
+        fill.transform.localPosition = transform.InverseTransformPoint((Vector2)platform.rr.position);
     }
 
     private float warp = -1f;
@@ -339,29 +339,29 @@ internal sealed class SpaceTrashLook : MonoBehaviour
     private void Melt(float dt, int fx)
     {
         // The melt value is floored at zero so colors and spawn rates never run backwards.
-        var p = Mathf.Max(0f, SpaceTrash.MeltOf(platform));
-        var strobe = 0.8f + 0.2f * Mathf.Sin(t * (30f + 40f * p));
+        var melt = Mathf.Max(0f, SpaceTrash.MeltOf(platform));
+        var strobe = 0.8f + 0.2f * Mathf.Sin(t * (30f + 40f * melt));
 
-        var hotColor = Color.Lerp(new Color(0.2f, 0.75f, 0.1f), new Color(0.85f, 1f, 0.6f), p);
-        hotColor.a = Mathf.Clamp01((0.45f + 0.6f * p) * strobe);
+        var hotColor = Color.Lerp(new Color(0.2f, 0.75f, 0.1f), new Color(0.85f, 1f, 0.6f), melt);
+        hotColor.a = Mathf.Clamp01((0.45f + 0.6f * melt) * strobe);
         hot.color = hotColor;
         hot.transform.localPosition = Vector3.zero;
 
         FitFill();
         var fillColor = hotColor;
-        fillColor.a = Mathf.Clamp01((0.3f + 0.45f * p) * strobe);
+        fillColor.a = Mathf.Clamp01((0.3f + 0.45f * melt) * strobe);
         fill.color = fillColor;
         cyan.color = red.color = Color.clear;
 
-        glow.color = new Color(0.35f, 1f, 0.15f, Mathf.Clamp01((0.5f + 0.5f * p) * strobe));
-        SetGlowSize(1.4f + 0.9f * p);
+        glow.color = new Color(0.35f, 1f, 0.15f, Mathf.Clamp01((0.5f + 0.5f * melt) * strobe));
+        SetGlowSize(1.4f + 0.9f * melt);
 
         smokeTimer -= dt;
         if (smokeTimer <= 0f)
         {
             // During meltdown smoke and a green droplet spawn together every 0.09 s, down to every
             // 0.03 s at full melt.
-            smokeTimer = Mathf.Lerp(0.09f, 0.03f, p);
+            smokeTimer = Mathf.Lerp(0.09f, 0.03f, melt);
             var s = Debris.Spawn(IceArt.Glow, RandomPointOn(), VisualRandom.Range(0.8f, 1.5f), new Color(0.3f, 0.85f, 0.15f, 0.35f), fx, 2);
             s.Velocity = Vector2.up * VisualRandom.Range(1.5f, 3.5f) + VisualRandom.InsideUnitCircle() * 0.6f;
             s.Growth = 1.3f;

@@ -178,23 +178,23 @@ namespace MiraVia.UI
             // These bounds must be read after the layout loop, because VisualCenter depends on the
             // scale that ApplyScale has just set.
             float center = VisualCenter(entries[0]).y;
-            float visTop = center - (visibleRows - 1) * entrySize;
-            float visBottom = center + entrySize * 0.64f;
+            float visBottom = center - (visibleRows - 1) * entrySize;
+            float visTop = center + entrySize * 0.64f;
             // peek leaves about half a row visible below the last full row, which hints that the
             // list scrolls further.
-            float peek = visTop - entrySize * 0.55f;
+            float peek = visBottom - entrySize * 0.55f;
 
             var mask = viewport.gameObject.AddComponent<RectMask2D>();
             // The -400 horizontal padding widens the mask sideways so entries that grow when
             // selected are not cut off at the sides.
-            mask.padding = new Vector4(-400f, peek - rect.yMin, -400f, rect.yMax - visBottom);
+            mask.padding = new Vector4(-400f, peek - rect.yMin, -400f, rect.yMax - visTop);
             mask.softness = new Vector2Int(0, Mathf.RoundToInt(entrySize * 0.08f));
 
             // The scrollbar is only built when there are more rows than fit, so track stays null
             // otherwise.
             if (rows > visibleRows)
                 BuildScrollbar(panelRt, VisualCenter(entries[Mathf.Min(columns, entries.Length) - 1]).x
-                    + entrySize * 0.75f, visBottom, peek);
+                    + entrySize * 0.75f, visTop, peek);
         }
 
         private static RectTransform NewRect(string name, RectTransform parent)

@@ -127,12 +127,12 @@ namespace MiraVia.Abilities.SelfStab
                 }
 
                 Type iceCombos = FindType("Combos.IcePlatforms");
-                MethodInfo mBuild = iceCombos != null
+                MethodInfo mTemporarilyIced = iceCombos != null
                     ? AccessTools.Method(iceCombos, "IsTemporarilyIced", new[] { typeof(StickyRoundedRectangle) })
                     : null;
-                if (mBuild != null)
+                if (mTemporarilyIced != null)
                     isTemporarilyIced = (Func<StickyRoundedRectangle, bool>)
-                        Delegate.CreateDelegate(typeof(Func<StickyRoundedRectangle, bool>), mBuild);
+                        Delegate.CreateDelegate(typeof(Func<StickyRoundedRectangle, bool>), mTemporarilyIced);
 
                 Type iceBoulders = FindType("Combos.IceBoulders");
                 MethodInfo mIceMade = iceBoulders != null
