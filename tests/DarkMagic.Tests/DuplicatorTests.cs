@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DarkMagic.Tests;
 
-// Job 11: the game's duplicator never copies the plugin's objects, and its failures are contained.
+// The game's duplicator never copies the plugin's objects, and its failures are contained.
 public class DuplicatorTests
 {
     private static ShootDuplicator NewDuplicator()

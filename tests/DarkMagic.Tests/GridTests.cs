@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DarkMagic.Tests;
 
-// Job 2: the ability-select screen scrolls with the selection and the wheel.
+// The ability-select screen scrolls with the selection and the wheel.
 public class GridTests
 {
     private AbilityGrid grid;

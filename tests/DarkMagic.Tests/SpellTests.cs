@@ -6,7 +6,7 @@ using Xunit;
 
 namespace DarkMagic.Tests;
 
-// The charge and the released spells (jobs 3-6), played through a match as the host plays them.
+// The charge and the released spells, played through a match as the host plays them.
 public class SpellTests
 {
     private static MatchPlayer At(int id, int team, float x, float y, string ability = "Dash") =>

@@ -86,7 +86,7 @@ public class KillZone : MonoBehaviour, ICollisionListener
     }
 }
 
-// A blast in its owner's name (only the shared debris code makes one; no job here does).
+// A blast in its owner's name (only the shared debris code makes one; nothing in this plugin does).
 public class Explosion : MonoBehaviour
 {
     public int PlayerOwnerId;
