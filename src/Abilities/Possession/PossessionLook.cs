@@ -1396,7 +1396,7 @@ namespace MiraVia.Abilities.Possession
             float p = Mathf.Clamp01(phaseT / (float)PossessionTuning.ReturnTime);
             Vector2 bodyCenter = BodyCenter();
             Vector2 mid = (ghostFrom + bodyCenter) * 0.5f + Vector2.up * 3f;
-            // Smoothstep: the ghost eases out of its start and into the bodyCenter.
+            // Smoothstep: the ghost eases out of its start and into the body.
             float q = p * p * (3f - 2f * p);
             ghostPos = Vector2.Lerp(Vector2.Lerp(ghostFrom, mid, q), Vector2.Lerp(mid, bodyCenter, q), q);
             PlaceGhost(ghostPos, 0.8f * (1f - p * 0.5f), ghostScale * Mathf.Lerp(0.9f, 0.6f, p), "loop", bodyCenter.x >= ghostFrom.x);

@@ -124,7 +124,7 @@ namespace MiraVia.Abilities.Possession
 
             bubble.transform.position = center;
             bubble.transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Sin(t * 1.5f) * 6f);
-            // Dividing by the sprite's width makes the bubble's world width equal to width.
+            // Dividing by the sprite's width makes the bubble's world width come out at width.
             bubble.transform.localScale = Vector3.one * width / PossessionArt.Bubble.bounds.size.x;
             bubble.color = new Color(0.8f, 0.92f, 1f, 0.85f * alpha);
             glow.transform.position = center;
